@@ -1,0 +1,19 @@
+using System;
+
+namespace ZALRELIN.Common
+{
+	/// <summary>
+	/// Levels of FileLoger and Loger; a logger passes a line when its mask shares a bit with the
+	/// line's level.
+	/// </summary>
+	[Flags]
+	public enum LogLevel
+	{
+		None = 0,
+		DEBUG = 1,
+		ERROR = 2,
+		Error = ERROR,
+		ALL = DEBUG | ERROR,
+		All = ALL
+	}
+}
