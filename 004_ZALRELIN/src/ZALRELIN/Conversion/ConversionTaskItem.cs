@@ -41,6 +41,7 @@ namespace ZALRELIN.Conversion {
 			this.sources = sources;
 			this.storage = storage;
 			this.convertSettings = convertSettings;
+			outputFileName = storage.GetFileName();
 			scheduler.Add(this);
 		}
 		//  convert one file & default settings

@@ -180,7 +180,7 @@ namespace ZALRELIN.Multimedia
 							if (!thumbnailResolution.IsEmpty)
 							{
 								fileStream.Position = position;
-								fileProvider = new StreamProvider(fileStream, false, fileName);
+								fileProvider = new StreamProvider(fileStream, fileName, false);
 								double videoPosition = 0d;
 								IMarshalBitmapData marshalBitmapData = remoteMediaInfo.GetThumbnail(
 									fileName, fileProvider, thumbnailResolution.Width, thumbnailResolution.Height,
