@@ -48,7 +48,7 @@ namespace ZALRELIN.Conversion
 		[DllImport("Kernel32.dll", SetLastError = false)]
 		static extern void RtlMoveMemory(IntPtr dest, IntPtr src, int size);
 
-		[DllImport("System", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("libc", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 		static extern IntPtr memmove(IntPtr dst, IntPtr src, int len);
 
 #region ImageData
