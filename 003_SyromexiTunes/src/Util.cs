@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using WUL.Zip;
 
 namespace Syromex.iTunes
 {
