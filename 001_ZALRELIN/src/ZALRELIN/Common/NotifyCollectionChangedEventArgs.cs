@@ -26,4 +26,17 @@ namespace ZALRELIN.Common
 
         Reset
     }
+
+    public class NotifyCollectionChangedEventArgs : System.EventArgs
+    {
+        public NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction action, object changedItem)
+        {
+            Action = action;
+            ChangedItem = changedItem;
+        }
+
+        public NotifyCollectionChangedAction Action { get; private set; }
+
+        public object ChangedItem { get; private set; }
+    }
 }

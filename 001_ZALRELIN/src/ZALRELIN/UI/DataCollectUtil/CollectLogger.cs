@@ -29,7 +29,7 @@ namespace ZALRELIN.UI.DataCollectUtil
         /// </summary>
         private bool Collect(CollectLogLevel level, string key, string value)
         {
-            Syromex.AppFramework.Collect.WSDataUnit wsu = new Syromex.AppFramework.Collect.WSDataUnit(label);
+            Syromex.WSDATA.WSDataUnit wsu = new Syromex.WSDATA.WSDataUnit(label);
             wsu.Append("LogLevel", level.ToString());
             wsu.Append(key, value);
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using Syromex.CBS;
 using Syromex.WSDATA;
-using Syromex.WSDATA.CommonTypes;
-using Syromex.WSDATA.SimpleJson;
 namespace ZALRELIN.UI.DataCollectUtil
 {
     [Obfuscation]

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Diagnostics;
 using System.Collections;
 using Syromex.AppFramework.Collect;
+using Syromex.WSDATA;
 using System.IO;
 using System.Reflection;
 using Syromex.CBS;
@@ -246,7 +247,7 @@ namespace ZALRELIN.UI.DataCollectUtil
             {
                 if (item.PropertyType.IsArray)
                 {
-                    var collect = dataUnit.CreateObject();
+                    var collect = dataUnit.CreateObjectArray();
                     var objV = (Array)item.GetValue(collectDataBase, null);
                     if (objV != null)
                     {
@@ -581,7 +582,7 @@ namespace ZALRELIN.UI.DataCollectUtil
                 {
                     if (item.PropertyType.IsArray)
                     {
-                        var collect = this.unit.CreateObject();
+                        var collect = this.unit.CreateObjectArray();
                         var arrayV = (Array)item.GetValue(objItem, null);
                         if (arrayV != null)
                         {
