@@ -114,3 +114,20 @@ namespace ZALRELIN.Tests
 		}
 	}
 }
+
+namespace ZALRELIN.Tests
+{
+	public class ExampleTests
+	{
+		[Fact]
+		public void ExampleConvertsAVideoAndRejectsOtherFiles()
+		{
+			string dir = SystemTests.TempDir();
+			string video = Media.Video(dir, "clip.avi", 320, 240, 1), output = Path.Combine(dir, "out");
+			Assert.Equal(0, MediaTool.Program.Main(new[] { video, output }));
+			Assert.True(File.Exists(Path.Combine(output, "clip.mp4")));
+			Assert.Equal(1, MediaTool.Program.Main(new[] { Path.Combine(dir, "missing.avi"), output }));
+			Assert.Equal(2, MediaTool.Program.Main(new string[0]));
+		}
+	}
+}
