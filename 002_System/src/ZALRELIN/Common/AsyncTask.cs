@@ -89,8 +89,8 @@ namespace ZALRELIN.Common
 			IsSuccess = succeeded;
 			TaskCompletedStatus status = IsCancelled ? TaskCompletedStatus.Cancelled
 				: succeeded ? TaskCompletedStatus.Successful : TaskCompletedStatus.Failed;
-			OnCompleted(new SyncCompletedEventArgs(status, error));
 			Status = status;
+			OnCompleted(new SyncCompletedEventArgs(status, error));
 			completedEvent.Set();
 			return status;
 		}
