@@ -54,6 +54,8 @@ namespace MediaTool
 				settings.OutputLocation = output;
 				using (ConversionTaskItem task = new ConversionTaskItem(input, settings))
 				{
+					if (Path.GetFullPath(task.OutputFileName) == Path.GetFullPath(input))
+						return Fail("the output would replace the input");
 					task.ProgressChanged += (sender, e) => Console.WriteLine("Progress: {0}%", e.ProgressPercentage);
 					if (task.Run(null) != TaskCompletedStatus.Successful)
 						return Fail("the conversion failed");

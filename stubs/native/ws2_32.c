@@ -41,15 +41,19 @@ static int map_option(int *level, int *name)
 	}
 	if (*level == IPPROTO_TCP)
 		return *name == 1 ? (*name = TCP_NODELAY, 1) : 0;
-	if (*level == IPPROTO_IP && (*name == 12 || *name == 13)) {
-		*name = *name == 12 ? IP_ADD_MEMBERSHIP : IP_DROP_MEMBERSHIP;
-		return 1;
+	if (*level == IPPROTO_IP) {
+		static const int map[][2] = {
+			{3, IP_TOS}, {4, IP_TTL}, {9, IP_MULTICAST_IF}, {10, IP_MULTICAST_TTL},
+			{11, IP_MULTICAST_LOOP}, {12, IP_ADD_MEMBERSHIP}, {13, IP_DROP_MEMBERSHIP}};
+		for (unsigned i = 0; i < sizeof map / sizeof map[0]; i++)
+			if (map[i][0] == *name) { *name = map[i][1]; return 1; }
+		return 0;
 	}
 	if (*level == IPPROTO_IPV6 && (*name == 12 || *name == 13)) {
 		*name = *name == 12 ? IPV6_ADD_MEMBERSHIP : IPV6_DROP_MEMBERSHIP;
 		return 1;
 	}
-	return *level == IPPROTO_IP || *level == IPPROTO_IPV6;
+	return *level == IPPROTO_IPV6;
 }
 
 /* The exports carry the libc names (asm labels), so libc is reached through syscall, sendto

@@ -40,7 +40,7 @@ namespace ZALRELIN.Tests
 			Assert.Equal(Path.Combine(dir, "out", "in.mp4"), byPath.OutputFileName);
 			AssertOutput(byPath.OutputFileName, 160, 120);
 
-			ConversionTaskItem byName = new ConversionTaskItem(new FileProvider(input), "named.avi", settings);
+			ConversionTaskItem byName = new ConversionTaskItem(new StreamProvider(new MemoryStream(File.ReadAllBytes(input)), "clip.avi", false), "named.avi", settings);
 			Assert.Equal(TaskCompletedStatus.Successful, byName.Run(null));
 			AssertOutput(Path.Combine(dir, "out", "named.mp4"), 160, 120);
 

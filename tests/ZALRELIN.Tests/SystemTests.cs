@@ -161,6 +161,7 @@ namespace ZALRELIN.Tests
 				a.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger, 1);
 				Assert.Equal(1, (int)a.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Type));
 				Assert.True(((LingerOption)a.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Linger)).Enabled);
+				Assert.Equal((int)client.Ttl, (int)a.GetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive));
 			}
 			client.Close();
 			server.Close();

@@ -115,15 +115,16 @@ namespace Syromex.Multimedia.Converter
 			sources.Dispose();
 		}
 
+		/// <summary>
+		/// Only kills: Watch alone waits for the process, since two threads waiting on it fail
+		/// under Mono.
+		/// </summary>
 		private void Kill()
 		{
 			try
 			{
 				if (process != null && !process.HasExited)
-				{
 					process.Kill();
-					process.WaitForExit();
-				}
 			}
 			catch (InvalidOperationException)
 			{
@@ -153,7 +154,8 @@ namespace Syromex.Multimedia.Converter
 		/// </summary>
 		private void Watch(Process running, string output)
 		{
-			int total = Math.Max(1, (int)(Length * 1000));
+			// Progress is counted in tenths of a second, so that a caller's percent stays in int.
+			int total = Math.Max(1, (int)(Length * 10));
 			bool aborted = false;
 			string line;
 			while ((line = running.StandardOutput.ReadLine()) != null)
@@ -161,7 +163,7 @@ namespace Syromex.Multimedia.Converter
 				long micros;
 				if (!aborted && line.StartsWith("out_time_us=") && long.TryParse(line.Substring(12), out micros) && micros >= 0)
 				{
-					if (Report(MediaEncodingStep.Step_FrameConvert, (int)Math.Min(total, micros / 1000), total) == -1)
+					if (Report(MediaEncodingStep.Step_FrameConvert, (int)Math.Min(total, micros / 100000), total) == -1)
 					{
 						aborted = true;
 						Kill();

@@ -121,12 +121,12 @@ namespace ZALRELIN.Conversion {
 		}
 
 		public override void Cancel() {
-			// Waking the waiter in StartConverter lets it leave the wait loop right away instead
-			// of waiting out the 10 s poll.
+			base.Cancel();
+			// Waking the waiter in StartConverter, once the task counts as cancelled, lets it
+			// leave the wait loop right away instead of waiting out the 10 s poll.
 			AutoResetEvent done = convertDoneEvent;
 			if(done != null)
 				done.Set();
-			base.Cancel();
 		}
 
 		/// <summary>
@@ -287,14 +287,13 @@ namespace ZALRELIN.Conversion {
 					IFileInfo fileInfo = source as IFileInfo;
 					string name = string.Empty;
 					string filesourceName;
-					// Sources with a real file on disk are opened by path. Otherwise a
-					// FileProvider is built on the name, and that name is empty when the source is
-					// not an IFileInfo.
+					// Sources with a real file on disk are opened by path. Otherwise the source's
+					// content is handed over, under its name when it is an IFileInfo.
 					if (fileInfo!=null && !String.IsNullOrEmpty(( filesourceName = fileInfo.FullName)) && File.Exists(filesourceName)) {
 						convertSource = converter.Sources.Add(filesourceName, DEC_MODEL.DEC_AUTO, fileStartOffsetTime);
 					} else {
 						if (fileInfo!=null) name = fileInfo.Name;
-						convertSource = converter.Sources.Add(name, new FileProvider(name), DEC_MODEL.DEC_AUTO, fileStartOffsetTime);
+						convertSource = converter.Sources.Add(name, source, DEC_MODEL.DEC_AUTO, fileStartOffsetTime);
 					}
 					if(sources.Count > 1)
 						fileStartOffsetTime += convertSource.TimeLength;
