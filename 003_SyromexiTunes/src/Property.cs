@@ -92,11 +92,11 @@ namespace Syromex.iTunes {
 
         public void SetStringValue(PropertyEncoding encodingFlag, string value) {
             byte[] strBytes;
-            // A Windows-1252 request is stored as UTF-16 little-endian text, and the flag written
-            // is Unicode, so the record never reads back as Windows1252.
+            // A Windows-1252 request is stored as UTF-16 text in the property's byte order, and
+            // the flag written is Unicode, so the record never reads back as Windows1252.
             if (encodingFlag == PropertyEncoding.Windows1252) {
                 encodingFlag = PropertyEncoding.Unicode;
-                strBytes = Encoding.Unicode.GetBytes(value);
+                strBytes = GetEncoding(encodingFlag).GetBytes(value);
             } else {
                 strBytes = GetEncoding(encodingFlag).GetBytes(value);
             }
@@ -109,8 +109,10 @@ namespace Syromex.iTunes {
             Array.Copy(strBytes, 0, bytes, dataOffset, strBytes.Length);
             if (data.Children.Count > 0) {
                 UnknownNode node = data.Children[0] as UnknownNode;
-                node.Data = bytes;
-                return;
+                if (node != null) {
+                    node.Data = bytes;
+                    return;
+                }
             }
             UnknownNode node2 = new UnknownNode(bytes);
             data.Children.Add(node2);

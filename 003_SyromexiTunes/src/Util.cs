@@ -27,8 +27,8 @@ namespace Syromex.iTunes
             ulong result = 0;
             for (int i = 0; i < 8; i++)
             {
-                result += (ulong)(r.Next(Int32.MaxValue) % 256);
                 result <<= 8;
+                result += (ulong)(r.Next(Int32.MaxValue) % 256);
             }
 
             return result;
@@ -232,8 +232,11 @@ namespace Syromex.iTunes
                 return 0;
             }
 
-            Array.Reverse(value);
-            fixed (byte* str_data_pointer = &value[startIndex])
+            // The four bytes are reversed in a copy, so the caller's array is left as it was.
+            byte[] bytes = new byte[4];
+            Array.Copy(value, startIndex, bytes, 0, 4);
+            Array.Reverse(bytes);
+            fixed (byte* str_data_pointer = &bytes[0])
             {
                 return *(int*)str_data_pointer;
             }
@@ -323,7 +326,7 @@ namespace Syromex.iTunes
         {
             hexString = hexString.Replace(" ", "");
             if ((hexString.Length % 2) != 0)
-                hexString += " ";
+                hexString += "0";
 
             byte[] returnBytes = new byte[hexString.Length / 2];
             for (int i = 0; i < returnBytes.Length; i++)

@@ -45,7 +45,7 @@ namespace ZALRELIN.Tests
 			WSDataUnit unit = new WSDataUnit("record");
 			unit.Append("text", "a<b&\"c\"");
 			WSDataObject item = unit.CreateObjectArray();
-			item.Append("inner", "1");
+			item.Append("inner", "1<2");
 			unit.Append(item);
 			unit.Append("when", new DateTime(1970, 1, 2, 0, 0, 30));
 			Assert.Null(unit.Append("", "x"));
@@ -53,8 +53,8 @@ namespace ZALRELIN.Tests
 			XmlDocument doc = new XmlDocument();
 			doc.LoadXml(unit.GetContent());
 			Assert.StartsWith("<?xml version=\"1.0\" encoding=\"UTF-8\"?>", unit.GetContent());
-			Assert.Equal("a&lt;b&amp;&quot;c&quot;", doc.SelectSingleNode("/record/text").InnerText);
-			Assert.Equal("1", doc.SelectSingleNode("/record/item/inner").InnerText);
+			Assert.Equal("a<b&\"c\"", doc.SelectSingleNode("/record/text").InnerText);
+			Assert.Equal("1<2", doc.SelectSingleNode("/record/item/inner").InnerText);
 			Assert.Equal("86430", doc.SelectSingleNode("/record/when/time").InnerText);
 			Assert.NotNull(doc.SelectSingleNode("/record/when/zone"));
 		}

@@ -70,6 +70,7 @@ namespace ZALRELIN.Tests
 			Property latin = new Property(latinNode, Endian.Little);
 			latin.SetStringValue(PropertyEncoding.Windows1252, "Café");
 			Assert.Equal(PropertyEncoding.Unicode, (PropertyEncoding)BitConverter.ToInt32(((UnknownNode)latinNode.Children[0]).Data, 0));
+			Assert.Equal("Café", new Property((HohmKind)2, PropertyEncoding.Windows1252, "Café", Endian.Big).GetStringValue());
 			latin.SetStringValue("Ünïcode");
 			Assert.Equal("Ünïcode", latin.GetStringValue());
 			Assert.Equal((HohmKind)2, latin.Kind);

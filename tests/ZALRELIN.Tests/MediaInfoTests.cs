@@ -54,7 +54,7 @@ namespace ZALRELIN.Tests
 				Assert.Equal(ImageFormat.Jpeg, image.RawFormat);
 				Assert.Equal(new Size(64, 48), image.Size);
 			}
-			Assert.False(MediaInfoHelper.GetThumbnail(null, new FileProvider(video), new Size(64, 48), out thumbnail));
+			Assert.True(MediaInfoHelper.GetThumbnail(null, new FileProvider(video), new Size(64, 48), out thumbnail));
 			Assert.False(MediaInfoHelper.GetMediaInfo(new CancelledTask(), new FileProvider(video), out info, out type));
 		}
 

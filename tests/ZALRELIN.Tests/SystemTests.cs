@@ -24,6 +24,8 @@ namespace ZALRELIN.Tests
 		public void CollectionHelperCopiesElements()
 		{
 			Assert.Equal(new[] { 1, 2 }, new ArrayList { 1, 2 }.ToArray<int>());
+			Assert.Equal(new[] { 0, 1, 2 }, new System.Collections.Generic.List<int> { 1, 2 }.ToArray(1));
+			Assert.Equal(new[] { "a", "2", null }, new System.Collections.Generic.Dictionary<string, object> { { "x", "a" }, { "y", 2 }, { "z", null } }.Values.ToArray());
 		}
 
 		[Fact]
@@ -34,6 +36,7 @@ namespace ZALRELIN.Tests
 			Assert.Equal(1474435916L, t.ToEpoch());
 			Assert.Equal(t, DateTimeUtils.DateTimeFromString("1474435916", DateTime.MinValue).ToUniversalTime());
 			Assert.Equal(DateTime.MinValue, DateTimeUtils.DateTimeFromString("no date", DateTime.MinValue));
+			Assert.Equal(DateTime.MinValue, DateTimeUtils.DateTimeFromString("1474435916000", DateTime.MinValue));
 			Assert.Equal(t, DateTimeUtils.DateTimeFrom1904(t.ToEpoch1904()).ToUniversalTime());
 			Assert.Equal(t, DateTimeUtils.DateTimeFrom1970(t.ToEpoch1970()).ToUniversalTime());
 			Assert.Equal(t, DateTimeUtils.DateTimeFrom1970M(t.ToEpoch1970M()).ToUniversalTime());

@@ -30,14 +30,22 @@ namespace System
         /// </summary>
         private const long utc_offset = 621355968000000000L;
 
+        /// <summary>
+        /// The Unix seconds that DateTimeFromEpoch can turn into a DateTime; an integer outside
+        /// them, such as a 13-digit millisecond count, is not read as Unix seconds.
+        /// </summary>
+        private const long minEpoch = -utc_offset / TimeSpan.TicksPerSecond;
+        private static readonly long maxEpoch = (DateTime.MaxValue.Ticks - utc_offset) / TimeSpan.TicksPerSecond;
+
         #endregion
 
         #region Parse datetime from string
 
         /// <summary>
-        /// Any string made only of an integer is read as Unix seconds before any date pattern is
-        /// tried, so "20160921" becomes a 1970-based instant, not 21 Sep 2016. Null, empty or
-        /// unparsable text returns defaultValue unchanged, not converted to local time.
+        /// Any string made only of an integer within DateTime's range is read as Unix seconds
+        /// before any date pattern is tried, so "20160921" becomes a 1970-based instant, not 21 Sep
+        /// 2016. Null, empty or unparsable text returns defaultValue unchanged, not converted to
+        /// local time.
         /// </summary>
         public static DateTime DateTimeFromString(string str, DateTime defaultValue)
         {
@@ -48,7 +56,8 @@ namespace System
                 long epochValue;
                 if (
                     Int64.TryParse(str, System.Globalization.NumberStyles.Integer,
-                                   System.Globalization.CultureInfo.InvariantCulture, out epochValue))
+                                   System.Globalization.CultureInfo.InvariantCulture, out epochValue) &&
+                    epochValue >= minEpoch && epochValue <= maxEpoch)
                 {
                     resultDateTime = DateTimeFromEpoch(epochValue);
                     return resultDateTime.ToLocalTime();
@@ -83,7 +92,8 @@ namespace System
                 long epochValue;
                 if (
                     Int64.TryParse(str, System.Globalization.NumberStyles.Integer,
-                                   System.Globalization.CultureInfo.InvariantCulture, out epochValue))
+                                   System.Globalization.CultureInfo.InvariantCulture, out epochValue) &&
+                    epochValue >= minEpoch && epochValue <= maxEpoch)
                 {
                     outValue = DateTimeFromEpoch(epochValue);
                     success = true;

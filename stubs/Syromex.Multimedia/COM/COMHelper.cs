@@ -7,7 +7,8 @@ namespace Syromex.COM
 {
 	public enum ComRegistrationConnectionType
 	{
-		Local = 1
+		Local = 1,
+		Tcp = 2
 	}
 
 	public interface IComObjectAlive

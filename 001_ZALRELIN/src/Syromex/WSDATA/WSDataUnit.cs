@@ -51,7 +51,7 @@ namespace Syromex.WSDATA
             WSDataObject nodeObject = new WSDataObject();
             nodeObject.doc = doc;
             nodeObject.nodeRoot = doc.CreateElement(nodeName);
-            nodeObject.nodeRoot.InnerText = WsXMLHandler.replaceSpecialChar(nodeValue);
+            nodeObject.nodeRoot.InnerText = nodeValue;
             nodeRoot.AppendChild(nodeObject.nodeRoot);
 
             return nodeObject;
@@ -157,7 +157,7 @@ namespace Syromex.WSDATA
             WSDataObject nodeObject = new WSDataObject();
             nodeObject.doc = doc;
             nodeObject.nodeRoot = doc.CreateElement(nodeName);
-            nodeObject.nodeRoot.InnerText = WsXMLHandler.replaceSpecialChar(nodeValue);
+            nodeObject.nodeRoot.InnerText = nodeValue;
             nodeRoot.AppendChild(nodeObject.nodeRoot);
 
             return nodeObject;

@@ -27,18 +27,16 @@ namespace System.Collections
         }
 
         /// <summary>
-        /// When the collection is also non-generic, index is ignored and copying starts at 0 under
-        /// its SyncRoot lock.
+        /// The elements start at index in the new array. At index 0 a collection that is also
+        /// non-generic is copied under its SyncRoot lock.
         /// </summary>
         public static T[] ToArray<T>(this Generic.ICollection<T> This, int index)
         {
             ICollection c = This as ICollection;
-            if (c != null)
+            if (c != null && index == 0)
                 return ToArray<T>(c);
 
-            T[] array = new T[This.Count];
-            // With index above 0 the array is still sized to Count, so CopyTo throws unless the
-            // collection is empty.
+            T[] array = new T[This.Count + index];
             This.CopyTo(array, index);
             return array;
         }
@@ -58,14 +56,13 @@ namespace System.Collections
         }
 
         /// <summary>
-        /// Values are copied into a string array, so any value that is not a string makes CopyTo
-        /// throw.
+        /// Each value becomes its ToString text; a null value stays null.
         /// </summary>
         public static string[] ToArray(this Generic.Dictionary<string,object>.ValueCollection This)
         {
-            string[] array = new string[This.Count];
+            object[] array = new object[This.Count];
             This.CopyTo(array, 0);
-            return array;
+            return Array.ConvertAll(array, value => value == null ? null : value.ToString());
         }
     }
 }

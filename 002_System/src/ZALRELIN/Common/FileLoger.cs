@@ -65,9 +65,10 @@ namespace ZALRELIN.Common
 			// FileShare.Read so readers can follow it while it is written.
 			lock (fileLock)
 			{
+				FileStream fs = null;
 				try
 				{
-					FileStream fs = new FileStream(this.logPath, FileMode.Append, FileAccess.Write, FileShare.Read);
+					fs = new FileStream(this.logPath, FileMode.Append, FileAccess.Write, FileShare.Read);
 					if (fs == null) 
 						return;
 
@@ -75,7 +76,7 @@ namespace ZALRELIN.Common
 					if (sw == null) 
 						return;
 
-					sw.WriteLine(string.Format("{0} {1:5} : {2}", DateTime.Now.ToString(), level.ToString(), line));
+					sw.WriteLine(string.Format("{0} {1,-5} : {2}", DateTime.Now.ToString(), level.ToString(), line));
 
 					if (sw != null)
 					{
@@ -95,8 +96,17 @@ namespace ZALRELIN.Common
 				catch (Exception e)
 				{
 					// A failed write is reported only to Trace; the line is lost and the caller
-					// sees no exception.
+					// sees no exception. The file is still closed, so later lines can open it; the
+					// close releases the handle even when it fails to flush.
 					Trace.WriteLine(string.Format("LOG_ERROR : Write logFile failed!!! {0}", e.Message));
+					try
+					{
+						if (fs != null)
+							fs.Dispose();
+					}
+					catch (IOException)
+					{
+					}
 				}
 			}
 		}

@@ -482,7 +482,7 @@ namespace ZALRELIN.Common {
 			int size = IPv6MulticastRequest.Size;
 			if(getsockopt(
 				socket,
-				SocketOptionLevel.IP,
+				SocketOptionLevel.IPv6,
 				optionName,
 				out ipmr,
 				ref size) == SocketError.SocketError) {

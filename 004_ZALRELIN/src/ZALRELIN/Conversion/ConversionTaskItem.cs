@@ -123,10 +123,15 @@ namespace ZALRELIN.Conversion {
 		public override void Cancel() {
 			base.Cancel();
 			// Waking the waiter in StartConverter, once the task counts as cancelled, lets it
-			// leave the wait loop right away instead of waiting out the 10 s poll.
+			// leave the wait loop right away instead of waiting out the 10 s poll. An event that the
+			// waiter closed meanwhile has no one left to wake.
 			AutoResetEvent done = convertDoneEvent;
-			if(done != null)
-				done.Set();
+			if(done != null) {
+				try {
+					done.Set();
+				} catch(ObjectDisposedException) {
+				}
+			}
 		}
 
 		/// <summary>
@@ -411,9 +416,12 @@ namespace ZALRELIN.Conversion {
 					DisposeConverter();
 					InitConverter();
 					OnStepChanging("CheckDiskSpace", 0);
+					// The task counts as good until the check marks it failed for want of space;
+					// then the converter is not started.
+					this.IsSuccess = true;
 					CheckDiskSpace();
 					OnStepChanging("StartConverter", 0);
-					succ = StartConverter();
+					succ = this.IsSuccess && StartConverter();
 					convertOk = succ;
 					// Partial output is removed on failure or cancel. Delete errors are swallowed
 					// so they do not mask the result.
@@ -514,13 +522,16 @@ namespace ZALRELIN.Conversion {
 		}
 		/// <summary>
 		/// Called from the converter's progress callback. It records the result before waking
-		/// StartConverter.
+		/// StartConverter; a late callback finds the event closed and wakes no one.
 		/// </summary>
 		private void OnConvertCompleted(bool succeeded) {
 			this.IsSuccess = succeeded;
 			AutoResetEvent evt = convertDoneEvent;
 			if(evt != null) {
-				evt.Set();
+				try {
+					evt.Set();
+				} catch(ObjectDisposedException) {
+				}
 			}
 		}
 		public string OutputFileName {

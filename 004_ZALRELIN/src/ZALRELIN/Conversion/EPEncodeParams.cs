@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 using Syromex.Multimedia;
 using ZALRELIN.Common;
@@ -218,9 +219,8 @@ namespace ZALRELIN.Conversion
 			this.VideoHeight = int.Parse(node.GetAttribute("VideoHeight"));
 			this.AudioBitrate = int.Parse(node.GetAttribute("AudioBitrate"));
 			this.Channel = int.Parse(node.GetAttribute("Channel"));
-			// Parsed and written with the current culture, so a profile saved under a
-			// comma-decimal culture may not load under another.
-			this.FrameRate = double.Parse(node.GetAttribute("FrameRate"));
+			// Parsed and written with the invariant culture, so a profile loads under any culture.
+			this.FrameRate = double.Parse(node.GetAttribute("FrameRate"), CultureInfo.InvariantCulture);
 			this.VideoBitrate = int.Parse(node.GetAttribute("VideoBitrate"));
 			this.AudioEncoder = MediaUtils.MakeFourCC(node.GetAttribute("AudioEncoder"));
 			this.VideoEncoder = MediaUtils.MakeFourCC(node.GetAttribute("VideoEncoder"));
@@ -260,7 +260,7 @@ namespace ZALRELIN.Conversion
 			node.SetAttribute("VideoHeight", this.VideoHeight.ToString());
 			node.SetAttribute("AudioBitrate", this.AudioBitrate.ToString());
 			node.SetAttribute("Channel", this.Channel.ToString());
-			node.SetAttribute("FrameRate", this.FrameRate.ToString());
+			node.SetAttribute("FrameRate", this.FrameRate.ToString(CultureInfo.InvariantCulture));
 			node.SetAttribute("VideoBitrate", this.VideoBitrate.ToString());
 			node.SetAttribute("AudioEncoder", MediaUtils.StringFromFourCC(this.AudioEncoder));
 			node.SetAttribute("VideoEncoder", MediaUtils.StringFromFourCC(this.VideoEncoder));

@@ -28,9 +28,7 @@ namespace ZALRELIN.Multimedia
 		{
 			IMediaFileInfo mediaFileInfo;
 			MediaType mediaFileType;
-			// The thumbnailResolution argument is not passed on, so only embedded artwork can be
-			// returned here, never a frame grabbed from the video.
-			GetMediaInfo(parentTask, fileProvider, Size.Empty, out mediaFileInfo,
+			GetMediaInfo(parentTask, fileProvider, thumbnailResolution, out mediaFileInfo,
 				out thumbnail, out mediaFileType);
 			return thumbnail != null;
 		}
@@ -90,10 +88,14 @@ namespace ZALRELIN.Multimedia
 					Common.Loger.Write(e);
 				}
 
-				// Cancellation is checked between the expensive steps; an early return still
-				// disposes the stream through using, but skips disposing tagFile.
+				// Cancellation is checked between the expensive steps; an early return disposes
+				// tagFile here and the stream through using.
 				if (parentTask != null && parentTask.IsCancelled)
 				{
+					if (tagFile != null)
+					{
+						tagFile.Dispose();
+					}
 					return false;
 				}
 
@@ -206,11 +208,12 @@ namespace ZALRELIN.Multimedia
 				{
 					fileStream.Position = position;
 
-					// Only Local connections are released here; other connection types are left to
-					// their own owner.
-					if (remoteMediaInfo != null && infoAnalyserConnectionType == ComRegistrationConnectionType.Local)
+					// Only TCP and Local connections are released here; other connection types are
+					// left to their own owner.
+					if (remoteMediaInfo != null && (infoAnalyserConnectionType == ComRegistrationConnectionType.Local ||
+						infoAnalyserConnectionType == ComRegistrationConnectionType.Tcp))
 					{
-						// 本地连接，由本方法负责释放。
+						// TCP/本地连接，由本方法负责释放。
 						remoteMediaInfo.DisposeRemotingObject();
 					}
 

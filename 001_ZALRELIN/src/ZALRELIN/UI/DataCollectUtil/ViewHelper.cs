@@ -124,28 +124,32 @@ namespace ZALRELIN.UI.DataCollectUtil
                 {
                     try
                     {
-                        // Another worker may have removed items since the count was read, so index
-                        // i can now be out of range; stop in that case rather than read past the
-                        // end.
-                        if (waitDataQueue.Count == 0 || i == waitDataQueue.Count)
-                            break;
-                        var waitData = waitDataQueue[i];
-                        if (waitData != null && !waitData.HasDone)
+                        CollectWaitData waitData;
+                        lock (((ICollection)waitDataQueue).SyncRoot)
                         {
-                            // Marked before building and sending so a concurrent worker skips this
-                            // entry; if submission fails the entry is still removed and is not
-                            // retried.
+                            // Another worker may have removed items since the count was read, so
+                            // index i can now be out of range; stop in that case rather than read
+                            // past the end.
+                            if (waitDataQueue.Count == 0 || i == waitDataQueue.Count)
+                                break;
+                            waitData = waitDataQueue[i];
+                            // Checked and marked under the lock before building and sending, so a
+                            // concurrent worker skips this entry; if submission fails the entry is
+                            // still removed and is not retried.
+                            if (waitData == null || waitData.HasDone)
+                                continue;
                             waitData.HasDone = true;
-                            WSDataUnit dataUnit = new WSDataUnit(waitData.CollectNode);
-                            foreach (var data in waitData.CollectDatas)
-                            {
-                                CollectData(dataUnit, data);
-                            }
-
-                            SubmitDataCollector(waitData.CollectNode, dataUnit);
-
-                            waitDataQueue.Remove(waitData);
                         }
+                        WSDataUnit dataUnit = new WSDataUnit(waitData.CollectNode);
+                        foreach (var data in waitData.CollectDatas)
+                        {
+                            CollectData(dataUnit, data);
+                        }
+
+                        SubmitDataCollector(waitData.CollectNode, dataUnit);
+
+                        lock (((ICollection)waitDataQueue).SyncRoot)
+                            waitDataQueue.Remove(waitData);
                     }
                     catch
                     { }
@@ -229,6 +233,7 @@ namespace ZALRELIN.UI.DataCollectUtil
                         process.StartInfo.Arguments = argument;
                         process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                         process.Start();
+                        process.Dispose();
                     }
                 }
             }
@@ -306,7 +311,8 @@ namespace ZALRELIN.UI.DataCollectUtil
         {
             // Inserting at the front keeps the newest entry at index 0, so the worker's reverse
             // scan sends entries in arrival order.
-            waitDataQueue.Insert(0,waitData);
+            lock (((ICollection)waitDataQueue).SyncRoot)
+                waitDataQueue.Insert(0,waitData);
         }
 
         public static void WAFCollectData(string action, List<CollectDataBase> collecionts)
