@@ -1,58 +1,74 @@
 namespace Syromex.iTunes
 {
     using System.IO;
-
-    /// <summary>
-    /// ContentDotContainer under the name Property and Hohm use; parsed containers are made as
-    /// this type.
-    /// </summary>
-    public class NodeContainer : ContentDotContainer
+    public class NodeContainer : NodeBase, INodeContainer
     {
-        public NodeContainer(Endian endian) : base(endian)
+        private NodeCollection children;
+
+        public NodeContainer(Endian endian):base(endian)
         {
+            children = new NodeCollection(this);
+        }
+        public NodeContainer(string signature, int unknown1, int unknown3,Endian endian)
+            : base(signature, unknown1, 0, unknown3, endian)
+        {            
+            children = new NodeCollection(this);            
+        }
+        protected override bool OnParse(BinaryReader reader)
+        {
+            bool flag = base.OnParse(reader);
+            if (!flag)
+            {
+                return false;
+            }
+            // Children get only the bytes left after this record's header, so the header must be
+            // parsed first.
+            return children.Parse(reader, Size - HeaderLength, endian);
         }
 
-        public NodeContainer(string signature, int unknown1, int unknown3, Endian endian)
-            : base(signature, unknown1, unknown3, endian)
+        protected override bool OnWrite(BinaryWriter writer)
         {
+            bool flag = base.OnWrite(writer);
+            if (!flag)
+            {
+                return false;
+            }
+            // Children follow the header, so they are only written once the header write has
+            // succeeded.
+            return children.Write(writer);
         }
-    }
-
-    /// <summary>
-    /// Raw content without a header, kept whole.
-    /// </summary>
-    public class UnknownNode : INode
-    {
-        public UnknownNode(byte[] data)
+        public NodeCollection Children
         {
-            Data = data;
-        }
-
-        public byte[] Data { get; set; }
-
-        public int HeaderLength
-        {
-            get { return 0; }
+            get
+            {
+                return this.children;
+            }
         }
 
-        public int DataLength
+        void INodeContainer.OnNodeRemoved(INode value)
         {
-            get { return Data.Length; }
+            // Unknown2 holds the child count in the header; it starts at 0 and is kept equal to
+            // Count.
+            Unknown2 = children.Count;
         }
 
-        /// <summary>
-        /// Takes the rest of the reader's stream.
-        /// </summary>
-        public bool Parse(BinaryReader reader)
+        void INodeContainer.OnNodeAdd(INode value)
         {
-            Data = reader.ReadBytes((int)(reader.BaseStream.Length - reader.BaseStream.Position));
-            return true;
+            Unknown2 = children.Count;
         }
-
-        public bool Write(BinaryWriter writer)
+        public override int DataLength
         {
-            writer.Write(Data);
-            return true;
+            get
+            {
+                int dataLen=0;
+                foreach (INode node in children)
+                {
+                    // Each child counts its header plus its data, e.g. children of 12+20 and 12+8
+                    // give 52.
+                    dataLen += node.HeaderLength + node.DataLength;                    
+                }
+                return dataLen;
+            }
         }
     }
 }

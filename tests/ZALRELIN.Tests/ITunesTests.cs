@@ -16,10 +16,10 @@ namespace ZALRELIN.Tests
 			return hohm;
 		}
 
-		private static byte[] Write(IDot dot, Endian endian)
+		private static byte[] Write(INode node, Endian endian)
 		{
 			MemoryStream ms = new MemoryStream();
-			Assert.True(dot.Write(new EndianAwareBinaryWriter(ms, endian)));
+			Assert.True(node.Write(new EndianAwareBinaryWriter(ms, endian)));
 			return ms.ToArray();
 		}
 

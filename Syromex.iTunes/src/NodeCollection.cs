@@ -8,38 +8,38 @@ namespace Syromex.iTunes
     /// The children of a container chunk. A "hohm" chunk holds one raw value; other chunks hold
     /// child chunks, and bytes that don't form a valid chunk header are kept whole as raw content.
     /// </summary>
-    public class DotsCollection : IEnumerable<IDot>
+    public class NodeCollection : IEnumerable<INode>
     {
-        private readonly IDotContainer owner;
-        private readonly List<IDot> dots = new List<IDot>();
+        private readonly INodeContainer owner;
+        private readonly List<INode> nodes = new List<INode>();
 
-        public DotsCollection(IDotContainer owner)
+        public NodeCollection(INodeContainer owner)
         {
             this.owner = owner;
         }
 
         public int Count
         {
-            get { return dots.Count; }
+            get { return nodes.Count; }
         }
 
-        public IDot this[int index]
+        public INode this[int index]
         {
-            get { return dots[index]; }
+            get { return nodes[index]; }
         }
 
-        public void Add(IDot value)
+        public void Add(INode value)
         {
-            dots.Add(value);
-            owner.OnDotAdd(value);
+            nodes.Add(value);
+            owner.OnNodeAdd(value);
         }
 
-        public bool Remove(IDot value)
+        public bool Remove(INode value)
         {
-            bool removed = dots.Remove(value);
+            bool removed = nodes.Remove(value);
             if (removed)
             {
-                owner.OnDotRemoved(value);
+                owner.OnNodeRemoved(value);
             }
             return removed;
         }
@@ -51,15 +51,15 @@ namespace Syromex.iTunes
             {
                 return false;
             }
-            ContentDotBase container = owner as ContentDotBase;
+            NodeBase container = owner as NodeBase;
             bool raw = container != null && container.Signature == "hohm";
             int offset = 0;
             while (offset < length)
             {
                 int left = length - offset;
-                int size = left >= ContentDotBase.MinHeaderLength ? EndianAwareBinaryReader.ReadInt32(bytes, offset + 8, endian) : 0;
-                int headerLength = left >= ContentDotBase.MinHeaderLength ? EndianAwareBinaryReader.ReadInt32(bytes, offset + 4, endian) : 0;
-                if (raw || headerLength < ContentDotBase.MinHeaderLength || size < headerLength || size > left)
+                int size = left >= NodeBase.MinHeaderLength ? EndianAwareBinaryReader.ReadInt32(bytes, offset + 8, endian) : 0;
+                int headerLength = left >= NodeBase.MinHeaderLength ? EndianAwareBinaryReader.ReadInt32(bytes, offset + 4, endian) : 0;
+                if (raw || headerLength < NodeBase.MinHeaderLength || size < headerLength || size > left)
                 {
                     byte[] content = new byte[left];
                     System.Array.Copy(bytes, offset, content, 0, left);
@@ -79,9 +79,9 @@ namespace Syromex.iTunes
 
         public bool Write(BinaryWriter writer)
         {
-            foreach (IDot dot in dots)
+            foreach (INode node in nodes)
             {
-                if (!dot.Write(writer))
+                if (!node.Write(writer))
                 {
                     return false;
                 }
@@ -89,9 +89,9 @@ namespace Syromex.iTunes
             return true;
         }
 
-        public IEnumerator<IDot> GetEnumerator()
+        public IEnumerator<INode> GetEnumerator()
         {
-            return dots.GetEnumerator();
+            return nodes.GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()

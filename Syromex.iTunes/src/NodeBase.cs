@@ -6,7 +6,7 @@ namespace Syromex.iTunes
     /// A chunk of the library file, parsed from and written to a reader or writer positioned at
     /// its first byte.
     /// </summary>
-    public interface IDot
+    public interface INode
     {
         int HeaderLength { get; }
         int DataLength { get; }
@@ -15,26 +15,19 @@ namespace Syromex.iTunes
     }
 
     /// <summary>
-    /// The chunk as Property and Hohm name it.
+    /// Told when its NodeCollection gains or loses a chunk.
     /// </summary>
-    public interface INode : IDot
+    public interface INodeContainer
     {
-    }
-
-    /// <summary>
-    /// Told when its DotsCollection gains or loses a chunk.
-    /// </summary>
-    public interface IDotContainer
-    {
-        void OnDotAdd(IDot value);
-        void OnDotRemoved(IDot value);
+        void OnNodeAdd(INode value);
+        void OnNodeRemoved(INode value);
     }
 
     /// <summary>
     /// A chunk with a header: signature, header length, size (header and data), then three
     /// values, 4 bytes each in the chunk's endian, and any further header bytes kept as read.
     /// </summary>
-    public class ContentDotBase : INode
+    public class NodeBase : INode
     {
         public const int MinHeaderLength = 24;
 
@@ -45,12 +38,12 @@ namespace Syromex.iTunes
         private int unknown3;
         private byte[] extraHeader = new byte[0];
 
-        public ContentDotBase(Endian endian)
+        public NodeBase(Endian endian)
         {
             this.endian = endian;
         }
 
-        public ContentDotBase(string signature, int unknown1, int unknown2, int unknown3, Endian endian)
+        public NodeBase(string signature, int unknown1, int unknown2, int unknown3, Endian endian)
         {
             this.signature = signature;
             this.unknown1 = unknown1;
