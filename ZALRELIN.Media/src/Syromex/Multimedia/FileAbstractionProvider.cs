@@ -33,7 +33,7 @@ namespace Syromex.Multimedia
 		{
 			get
 			{
-				return fileSource.OpenRead(System.IO.FileOptions.RandomAccess);
+				return fileSource.OpenRead(FileOptions.RandomAccess);
 			}
 		}
 

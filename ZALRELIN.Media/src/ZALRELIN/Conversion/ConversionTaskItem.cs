@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using Syromex.Multimedia.Converter;
 using ZALRELIN.Device;
 using System.IO;
@@ -82,7 +83,6 @@ namespace ZALRELIN.Conversion {
 		public ConversionTaskItem(IFileProvider source, IFileConsumer outputStorage, IConvertSettings convertSettings) {
 			sources = new IFileProvider[] { source };
 			this.convertSettings = convertSettings;
-			IEncodeParams eps = convertSettings.EncodeParams;
 			if (!convertSettings.Merge) {
 				outputFileName = outputStorage.GetFileName();
 				storage = outputStorage;
@@ -113,7 +113,7 @@ namespace ZALRELIN.Conversion {
                             return true;
                         }
 					}
-				} catch (System.Exception ex) {
+				} catch (Exception ex) {
 					Loger.WriteLine("Check Protected Error:", ex);
 				}
 			}
@@ -144,7 +144,7 @@ namespace ZALRELIN.Conversion {
 				converter = null;
 				try {
 					COMHelper.DisposeComObject(it);
-				} catch(System.Exception ex) {
+				} catch(Exception ex) {
 					Loger.Write(ex);
 				}
 			}
@@ -157,7 +157,7 @@ namespace ZALRELIN.Conversion {
 		/// </summary>
 		private string GenerateOutputFileName(string dir, string fileName, string fileExt) {
 			string file = Path.GetFileNameWithoutExtension(fileName);
-			if (!string.IsNullOrEmpty(fileExt) && fileExt.Length > 0 && fileExt[0] != '.') {
+			if (!string.IsNullOrEmpty(fileExt) && fileExt[0] != '.') {
 				file += '.' + fileExt;
 			} else {
 				file += fileExt;
@@ -199,17 +199,15 @@ namespace ZALRELIN.Conversion {
 		/// </summary>
 		private Size GetSourceVideoResolution(IRemoteMediaConverter converter) {
 			Size maxSize = Size.Empty;
-			if (converter != null && converter.Sources.Count > 0) {
+			if (converter != null) {
 				for (int i = 0; i < converter.Sources.Count; i++) {
-					IConvertSource src = converter.Sources[i];
-					IMediaVideoInfo videoInfo = src.VideoInfo;
+					IMediaVideoInfo videoInfo = converter.Sources[i].VideoInfo;
 					if (videoInfo != null) {
-						Size size = new Size(videoInfo.Width, videoInfo.Height);
-						if (size.Width > maxSize.Width) {
-							maxSize.Width = size.Width;
+						if (videoInfo.Width > maxSize.Width) {
+							maxSize.Width = videoInfo.Width;
 						}
-						if (size.Height > maxSize.Height) {
-							maxSize.Height = size.Height;
+						if (videoInfo.Height > maxSize.Height) {
+							maxSize.Height = videoInfo.Height;
 						}
 					}
 				}
@@ -315,8 +313,7 @@ namespace ZALRELIN.Conversion {
 			if(convertSettings.FadeOutLength >= 0) {
 				converter.FadeParams.FadeOutLength = convertSettings.FadeOutLength;
 			}
-			IMediaEncodeParams encodeParams = converter.EncodeParams;
-			InitEncodeParams(encodeParams, convertSettings.EncodeParams);
+			InitEncodeParams(converter.EncodeParams, convertSettings.EncodeParams);
 		}
 
 		/// <summary>
@@ -366,8 +363,8 @@ namespace ZALRELIN.Conversion {
 				while(convertDoneEvent != null) {
 					// WaitOne returns true when signalled. A false return means the 10 s timeout
 					// elapsed, and only then is the converter probed.
-					bool timeout = convertDoneEvent.WaitOne(10 * 1000, false);
-					if(!timeout) {
+					bool signalled = convertDoneEvent.WaitOne(10 * 1000, false);
+					if(!signalled) {
 						//  check whether converting is cancelled or converter is alive
 						bool converterAlive = CheckConverterAlive();
 						if(!converterAlive) {
@@ -432,10 +429,10 @@ namespace ZALRELIN.Conversion {
 						} catch {
 						}
 					}
-				} catch(System.Exception ex) {
+				} catch(Exception ex) {
 					Failed();
-					System.Diagnostics.Trace.TraceError(string.Format("Convert to {0} error:", outputFileName) + ex.Message);
-					System.Diagnostics.Trace.Write(ex.StackTrace);
+					Trace.TraceError(string.Format("Convert to {0} error:", outputFileName) + ex.Message);
+					Trace.Write(ex.StackTrace);
 				}
 			}else{
 				Failed();
@@ -455,8 +452,7 @@ namespace ZALRELIN.Conversion {
 		public TimeSpan CalcRemainingTime() {
 			if(LastPercent > 0 &&
 				startTime != default(DateTime)) {
-				TimeSpan ts = DateTime.Now.Subtract(startTime);
-				double total = ts.TotalSeconds;
+				double total = DateTime.Now.Subtract(startTime).TotalSeconds;
 				//  calc remaining time
 				return TimeSpan.FromSeconds((100 - LastPercent) / (LastPercent / total));
 			}
@@ -566,7 +562,7 @@ namespace ZALRELIN.Conversion {
 					case MediaEncodingStep.Step_CreateMPG1:
 						// Scales progress to 0–100, e.g. 50 of 200 gives 25. A zero progressMax
 						// would throw.
-						CancelableProgressChangedEventArgs e = new CancelableProgressChangedEventArgs((progress * 100 / progressMax), null);
+						CancelableProgressChangedEventArgs e = new CancelableProgressChangedEventArgs(progress * 100 / progressMax, null);
 						owner.OnProgress(e);
 						if(e.Cancel) {
 							// Returning -1 asks the converter to abort when a listener cancels.

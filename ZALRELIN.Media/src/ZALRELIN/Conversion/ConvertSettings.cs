@@ -28,13 +28,12 @@ namespace ZALRELIN.Conversion {
 		public ConvertSettings() {
 			this.EncodeParams = new EPEncodeParams();
 		}
-    
 
 		public ConvertSettings(IEncodeParams encodeParams) {
 			EncodeParams = encodeParams;
 			// A positive MaxDuration limits output to a clip from the start of the media, e.g. 90
 			// s gives ClipLength 90.
-			if(encodeParams.MaxDuration != TimeSpan.Zero && encodeParams.MaxDuration > TimeSpan.Zero) {
+			if(encodeParams.MaxDuration > TimeSpan.Zero) {
 				this.ClipStartTime = 0;
 				this.ClipLength = encodeParams.MaxDuration.TotalSeconds;
 			}
@@ -90,8 +89,7 @@ namespace ZALRELIN.Conversion {
 			node.SetAttribute("FadeOutLength", FadeOutLength.ToString(CultureInfo.InvariantCulture));
 			// Reuses an existing EncodeParams child, or adds one, so repeated saves do not
 			// duplicate it.
-			XmlElement child = (XmlElement)node.CheckAddChild("EncodeParams");
-			EncodeParams.SaveToXml(child);
+			EncodeParams.SaveToXml(node.CheckAddChild("EncodeParams"));
 		}
 
 		public IEncodeParams EncodeParams { get; protected set; }

@@ -98,21 +98,20 @@ namespace ZALRELIN.Conversion
 						encodeParams.FileFourCC = MediaUtils.MakeFourCC("AVC ");
 						encodeParams.VideoEncoder = MediaUtils.MakeFourCC("H264");
 
-						int bitrate = 0;
-						double dBitrate = 1;
+						double qualityFactor = 1;
 						// Quality values not listed here keep the Standard factor of 1.
 						switch (Configuration.BaseConfig.Instance.Converter.Quality)
 						{
 							case Configuration.VideoQuality.Best:
-								dBitrate = 1.5;
+								qualityFactor = 1.5;
 								break;
 
 							case Configuration.VideoQuality.Standard:
-								dBitrate = 1;
+								qualityFactor = 1;
 								break;
 
 							case Configuration.VideoQuality.Low:
-								dBitrate = 0.5;
+								qualityFactor = 0.5;
 								break;
 						}
 						// An empty size falls back to 240x320, so the 90000 bps floor only matters
@@ -123,9 +122,7 @@ namespace ZALRELIN.Conversion
 						}
 						// The floor is 90000 bps. For example, 1920x1080 at Best quality gives
 						// 2073600 * 1.5 * 24 * 1.5 / 12 = 9331200 bps.
-						double dblBitrate = Math.Max(90000, videoSize.Height * videoSize.Width * 1.5 * 24 * dBitrate / PIXELBITRATE);
-						bitrate = (int)dblBitrate;
-						encodeParams.VideoBitrate = bitrate;
+						encodeParams.VideoBitrate = (int)Math.Max(90000, videoSize.Height * videoSize.Width * 1.5 * 24 * qualityFactor / PIXELBITRATE);
 
 						encodeParams.ResizeStyle = EPVideoResizeStyle.Normal;
 
@@ -182,13 +179,12 @@ namespace ZALRELIN.Conversion
 		{
 			EPEncodeParams encodeParams = new EPEncodeParams();
 
-			string audioFormat = Configuration.BaseConfig.Instance.Converter.DefaultAudioFormat;
 			encodeParams.FileFourCC = MediaUtils.MakeFourCC("MP3 ");
 			encodeParams.SampleRate = 44100;
 			encodeParams.Channel = 2;
 			encodeParams.AudioBitrate = 128 * 1000;
 			encodeParams.AudioEncoder = MediaUtils.MakeFourCC("MP3 ");
-			encodeParams.FormatExt = audioFormat;
+			encodeParams.FormatExt = Configuration.BaseConfig.Instance.Converter.DefaultAudioFormat;
 			return encodeParams;
 		}
 
@@ -234,20 +230,15 @@ namespace ZALRELIN.Conversion
 			this.ProfileIcon = node.GetAttribute("ProfileIcon");
 
 			TimeSpan maxDuration;
-			string strMaxDuration = node.GetAttribute("MaxDuration");
-
-			if (TimeSpan.TryParse(strMaxDuration, out maxDuration))
+			if (TimeSpan.TryParse(node.GetAttribute("MaxDuration"), out maxDuration))
 			{
 				MaxDuration = maxDuration;
 			}
-
-
 		}
 
 		public static EPEncodeParams FromXml(XmlElement node)
 		{
-			EPEncodeParams profile = new EPEncodeParams(node);
-			return profile;
+			return new EPEncodeParams(node);
 		}
 
 		public void SaveToXml(XmlElement node)
@@ -274,7 +265,6 @@ namespace ZALRELIN.Conversion
 			node.SetAttribute("ProfileIcon", this.ProfileIcon);
 			// ImageFormat is not saved, so it is null after a round trip through XML.
 			node.SetAttribute("MaxDuration", MaxDuration.ToString());
-
 		}
 		#endregion
 

@@ -3,10 +3,8 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.IO;
-using ZALRELIN.Configuration;
 using ZALRELIN.Common;
 using ZALRELIN.Device;
-using System.Diagnostics;
 
 namespace ZALRELIN.Conversion
 {
@@ -117,7 +115,7 @@ namespace ZALRELIN.Conversion
 		/// <summary>
 		/// HEIF图像格式
 		/// </summary>
-		public enum HEIFPixelFormat : int
+		public enum HEIFPixelFormat
 		{
 			/// <summary>
 			/// RGB图像格式
@@ -142,11 +140,11 @@ namespace ZALRELIN.Conversion
 		/// <summary>
 		/// HEIC格式解码的操作类
 		/// </summary>
-		class StreamReader
+		class StreamCallbacks
 		{
 			private Stream stream;
 
-			public StreamReader(Stream stream)
+			public StreamCallbacks(Stream stream)
 			{
 				// 初始化
 				this.stream = stream;
@@ -157,7 +155,7 @@ namespace ZALRELIN.Conversion
 			{
 				// The native origin value is cast directly to SeekOrigin, so it must use the same
 				// numbering: 0 begin, 1 current, 2 end.
-				return stream.Seek(offset, (System.IO.SeekOrigin)origin);
+				return stream.Seek(offset, (SeekOrigin)origin);
 			}
 
 			public int ReadStream(IntPtr hstream, byte[] buffer, int count)
@@ -176,7 +174,7 @@ namespace ZALRELIN.Conversion
 		/// <returns></returns>
 		public static bool DecodeImageData(Stream stream, HEIFPixelFormat format, out ImageData imageData)
 		{
-			StreamReader reader = new StreamReader(stream);
+			StreamCallbacks reader = new StreamCallbacks(stream);
 
 			// These delegates are referenced only by locals for the duration of the native call;
 			// they must not be kept by the native side after DecodeImageData2 returns.
@@ -188,7 +186,6 @@ namespace ZALRELIN.Conversion
 		public static Bitmap ImageFromFile(string fileName)
 		{
 			Bitmap bitmap = null;
-			Stopwatch stopwatch = Stopwatch.StartNew();
 			ImageData theData;
 			if (DecodeImageData(fileName, HEIF.HEIFPixelFormat.ARGB32, out theData))
 			{
@@ -262,18 +259,16 @@ namespace ZALRELIN.Conversion
 			return null;
 		}
 
-		public static System.Drawing.Bitmap ImageFromStream(System.IO.Stream stream)
+		public static Bitmap ImageFromStream(Stream stream)
 		{
 			Bitmap bitmap = null;
 			ImageData theData = null;
 			try
 			{
-				Stopwatch stopwatch = Stopwatch.StartNew();
 				// Unlike ImageFromFile, failures here are logged and null is returned, and the
 				// native data is freed only when decoding produced it.
 				if (DecodeImageData(stream, HEIF.HEIFPixelFormat.ARGB32, out theData))
 				{
-					stopwatch.Stop();
 					bitmap = new Bitmap(theData.Width, theData.Height, theData.ToPixelFormat());
 					BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, theData.Width, theData.Height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
 					HEIF.MoveMemory(bitmapData.Scan0, theData.bits, theData.Stride * theData.Height);
@@ -300,7 +295,6 @@ namespace ZALRELIN.Conversion
 			bool result = false;
 
 			// heic convert to bmp or jpeg
-			Stopwatch stopwatch = Stopwatch.StartNew();
 			HEIF.ImageData theData;
 			if (DecodeImageData(fileName, HEIF.HEIFPixelFormat.ARGB32, out theData))
 			{
@@ -331,11 +325,11 @@ namespace ZALRELIN.Conversion
 		{
 			// The source is fully buffered so the native decoder can seek freely through the
 			// callbacks.
-			using (Stream stream = FullBufferedStream.Buffered(source.OpenRead(System.IO.FileOptions.RandomAccess)))
+			using (Stream stream = FullBufferedStream.Buffered(source.OpenRead(FileOptions.RandomAccess)))
 			{
-				using (Stream sourceStream = dest.Create())
+				using (Stream destStream = dest.Create())
 				{
-					return ConvertTo(stream, sourceStream, imageFormat);
+					return ConvertTo(stream, destStream, imageFormat);
 				}
 			}
 		}
@@ -353,7 +347,6 @@ namespace ZALRELIN.Conversion
 
 			// heic convert to bmp or jpeg
 			ImageData theData = null;
-			Stopwatch stopwatch = Stopwatch.StartNew();
 			try
 			{
 				if (DecodeImageData(stream, HEIF.HEIFPixelFormat.ARGB32, out theData))
@@ -419,7 +412,7 @@ namespace ZALRELIN.Conversion
 		{
 			// PlatformID values below Unix (4) are the Win32 and WinCE families; this relies on
 			// that enum ordering.
-			if ((int)Environment.OSVersion.Platform < (int)PlatformID.Unix)
+			if (Environment.OSVersion.Platform < PlatformID.Unix)
 			{
 				RtlMoveMemory(dest, src, size);
 			}

@@ -68,7 +68,7 @@ namespace ZALRELIN.Multimedia
 			thumbnail = null;
 
 			using (Stream fileStream = FullBufferedStream.Buffered(
-				fileProvider.OpenRead(System.IO.FileOptions.RandomAccess)))
+				fileProvider.OpenRead(FileOptions.RandomAccess)))
 			{
 				string fileName = fileProvider.GetFileName();
 				// The position is saved so that each reader, the tag parser and the remote
@@ -85,7 +85,7 @@ namespace ZALRELIN.Multimedia
 				}
 				catch (Exception e)
 				{
-					Common.Loger.Write(e);
+					Loger.Write(e);
 				}
 
 				// Cancellation is checked between the expensive steps; an early return disposes
@@ -142,8 +142,7 @@ namespace ZALRELIN.Multimedia
 					// The wrapper is made over the buffered stream so the analyser does not reopen
 					// the original source.
 					fileProvider = new StreamProvider(fileStream, fileName, false);
-					IComObjectAlive comObjectAlive = (IComObjectAlive)remoteMediaInfo;
-					comObjectAlive.IsAlive();
+					((IComObjectAlive)remoteMediaInfo).IsAlive();
 					IMediaFileInfo aMediaFileInfo = remoteMediaInfo.GetMediaInfo(fileName, fileProvider, FILE_TYPE.ENCAPSULATION_DEFAULT,
 						DEC_MODEL.DEC_DEFAULT);
 					if (aMediaFileInfo != null)
@@ -202,7 +201,7 @@ namespace ZALRELIN.Multimedia
 				}
 				catch (Exception e)
 				{
-					Common.Loger.Write("Get MediaInfo Error", e);
+					Loger.Write("Get MediaInfo Error", e);
 				}
 				finally
 				{
@@ -229,19 +228,18 @@ namespace ZALRELIN.Multimedia
 
 		private static byte[] GetArtwork(AbstractMetaFile tagFile, string name)
 		{
-			byte[] pieces = null;
+			byte[] artwork = null;
 			// Only the first embedded picture is used, and empty picture data counts as none.
 			if (tagFile != null && tagFile.Tag.Pictures.Length > 0)
 			{
-				IPicture p = tagFile.Tag.Pictures[0];
-				byte[] data = p.Data.Data;
+				byte[] data = tagFile.Tag.Pictures[0].Data.Data;
 				if (data != null && data.Length > 0)
 				{
-					pieces = data;
+					artwork = data;
 				}
 			}
 
-			return pieces;
+			return artwork;
 		}
 	}
 }
