@@ -8,13 +8,13 @@ namespace System
         #region Init
 
         //2016-09-21T05:31:56Z
-        private const string StandartFormatString = "yyyy-MM-ddTHH:mm:ssZ";
+        private const string StandardFormatString = "yyyy-MM-ddTHH:mm:ssZ";
         /// <summary>
         /// Tried in order by TryParseExact. The first pattern matches the "Z" form above, the
         /// second a numeric offset such as "+03".
         /// </summary>
         private static readonly string[] dtformats = new[]
-                                                         {StandartFormatString, "yyyy-MM-ddTHH:mm:sszz"};
+                                                         {StandardFormatString, "yyyy-MM-ddTHH:mm:sszz"};
 
         /// <summary>
         /// These are durations in whole seconds, for adding to or comparing with values from
@@ -28,14 +28,14 @@ namespace System
         /// Tick count of 1970-01-01 00:00 UTC, so adding it to seconds × TicksPerSecond gives a
         /// Unix time as DateTime ticks.
         /// </summary>
-        private const long utc_offset = 621355968000000000L;
+        private const long unixEpochTicks = 621355968000000000L;
 
         /// <summary>
         /// The Unix seconds that DateTimeFromEpoch can turn into a DateTime; an integer outside
         /// them, such as a 13-digit millisecond count, is not read as Unix seconds.
         /// </summary>
-        private const long minEpoch = -utc_offset / TimeSpan.TicksPerSecond;
-        private static readonly long maxEpoch = (DateTime.MaxValue.Ticks - utc_offset) / TimeSpan.TicksPerSecond;
+        private const long minEpoch = -unixEpochTicks / TimeSpan.TicksPerSecond;
+        private static readonly long maxEpoch = (DateTime.MaxValue.Ticks - unixEpochTicks) / TimeSpan.TicksPerSecond;
 
         #endregion
 
@@ -55,8 +55,8 @@ namespace System
             {
                 long epochValue;
                 if (
-                    Int64.TryParse(str, System.Globalization.NumberStyles.Integer,
-                                   System.Globalization.CultureInfo.InvariantCulture, out epochValue) &&
+                    Int64.TryParse(str, NumberStyles.Integer,
+                                   CultureInfo.InvariantCulture, out epochValue) &&
                     epochValue >= minEpoch && epochValue <= maxEpoch)
                 {
                     resultDateTime = DateTimeFromEpoch(epochValue);
@@ -64,13 +64,13 @@ namespace System
                 }
                 // AssumeUniversal makes text without an offset count as UTC before the conversion
                 // to local.
-                if (DateTime.TryParseExact(str, dtformats, System.Globalization.CultureInfo.InvariantCulture,
+                if (DateTime.TryParseExact(str, dtformats, CultureInfo.InvariantCulture,
                                            DateTimeStyles.AssumeUniversal, out resultDateTime))
                 {
                     return resultDateTime.ToLocalTime();
                 }
                 else if (
-                    DateTime.TryParse(str, System.Globalization.CultureInfo.InvariantCulture,
+                    DateTime.TryParse(str, CultureInfo.InvariantCulture,
                                       DateTimeStyles.AssumeUniversal, out resultDateTime))
                 {
                     return resultDateTime.ToLocalTime();
@@ -91,20 +91,20 @@ namespace System
             {
                 long epochValue;
                 if (
-                    Int64.TryParse(str, System.Globalization.NumberStyles.Integer,
-                                   System.Globalization.CultureInfo.InvariantCulture, out epochValue) &&
+                    Int64.TryParse(str, NumberStyles.Integer,
+                                   CultureInfo.InvariantCulture, out epochValue) &&
                     epochValue >= minEpoch && epochValue <= maxEpoch)
                 {
                     outValue = DateTimeFromEpoch(epochValue);
                     success = true;
                 }
-                else if (DateTime.TryParseExact(str, dtformats, System.Globalization.CultureInfo.InvariantCulture,
+                else if (DateTime.TryParseExact(str, dtformats, CultureInfo.InvariantCulture,
                                            styles, out outValue))
                 {
                     success = true;
                 }
                 else if (
-                    DateTime.TryParse(str, System.Globalization.CultureInfo.InvariantCulture,
+                    DateTime.TryParse(str, CultureInfo.InvariantCulture,
                                       styles, out outValue))
                 {
                     success = true;
@@ -118,7 +118,7 @@ namespace System
 
         public static string ToWasString(this DateTime This)
         {
-            return This.ToUniversalTime().ToString(StandartFormatString, CultureInfo.InvariantCulture);
+            return This.ToUniversalTime().ToString(StandardFormatString, CultureInfo.InvariantCulture);
         }
 
         #endregion
@@ -131,7 +131,7 @@ namespace System
         /// </summary>
         public static DateTime DateTimeFromEpoch(long epoch)
         {
-            return (new DateTime(epoch*TimeSpan.TicksPerSecond + DateTimeUtils.utc_offset, DateTimeKind.Utc));
+            return new DateTime(epoch*TimeSpan.TicksPerSecond + unixEpochTicks, DateTimeKind.Utc);
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace System
         /// </summary>
         public static long ToEpoch(this DateTime This)
         {
-            return (This.ToUniversalTime().Ticks - utc_offset)/TimeSpan.TicksPerSecond;
+            return (This.ToUniversalTime().Ticks - unixEpochTicks)/TimeSpan.TicksPerSecond;
         }
 
         #endregion
@@ -149,8 +149,8 @@ namespace System
 
         private static readonly DateTime date1904 = new DateTime(1904, 1, 1, 0, 0, 0, 0, CultureInfo.InvariantCulture.Calendar, DateTimeKind.Utc);
 
-        private static readonly DateTime date1970 = new DateTime(1970, 1, 1, 0, 0, 0, 0, System.Globalization.CultureInfo.InvariantCulture.Calendar, DateTimeKind.Utc);
-        private static readonly DateTime date2001 = new DateTime(2001, 1, 1, 0, 0, 0, 0, System.Globalization.CultureInfo.InvariantCulture.Calendar, DateTimeKind.Utc);
+        private static readonly DateTime date1970 = new DateTime(1970, 1, 1, 0, 0, 0, 0, CultureInfo.InvariantCulture.Calendar, DateTimeKind.Utc);
+        private static readonly DateTime date2001 = new DateTime(2001, 1, 1, 0, 0, 0, 0, CultureInfo.InvariantCulture.Calendar, DateTimeKind.Utc);
 
         /// <summary>
         /// Above 1,000,000,000 the count is taken as Unix seconds (that value is 2001-09-09 UTC).
@@ -171,7 +171,7 @@ namespace System
         {
             // 0 and Int64.MinValue are treated as "no date" markers and map to DateTime.MinValue.
             // The same rule is used by every From method below.
-            if (seconds == 0 || seconds == (double) Int64.MinValue)
+            if (seconds == 0 || seconds == Int64.MinValue)
             {
                 return DateTime.MinValue;
             }
@@ -194,7 +194,7 @@ namespace System
 
         public static DateTime DateTimeFrom1970(double seconds)
         {
-            if (seconds == 0 || seconds == (double)Int64.MinValue)
+            if (seconds == 0 || seconds == Int64.MinValue)
             {
                 return DateTime.MinValue;
             }
@@ -214,7 +214,7 @@ namespace System
 
         public static DateTime DateTimeFrom1970M(double milliseconds)
         {
-            if (milliseconds == 0 || milliseconds == (double)Int64.MinValue)
+            if (milliseconds == 0 || milliseconds == Int64.MinValue)
             {
                 return DateTime.MinValue;
             }
@@ -234,7 +234,7 @@ namespace System
 
         public static DateTime DateTimeFrom2001(double seconds)
         {
-            if (seconds == 0 || seconds == (double)Int64.MinValue)
+            if (seconds == 0 || seconds == Int64.MinValue)
             {
                 return DateTime.MinValue;
             }
@@ -247,12 +247,11 @@ namespace System
                 if (seconds > 1000000000)
                     seconds = seconds - 1000000000;
 
-                // test_seconds is the span from year 1 to 2001, about 63.1 billion seconds. A
+                // secondsTo2001 is the span from year 1 to 2001, about 63.1 billion seconds. A
                 // negative count larger than that cannot be seconds before 2001, so it is applied
                 // as milliseconds instead.
-                var ts = new TimeSpan(date2001.Ticks);
-                var test_seconds = ts.TotalSeconds;
-                if (test_seconds > Math.Abs(seconds) || seconds >= 0)
+                double secondsTo2001 = new TimeSpan(date2001.Ticks).TotalSeconds;
+                if (secondsTo2001 > Math.Abs(seconds) || seconds >= 0)
                     result = date2001.AddSeconds(seconds).ToLocalTime();
                 else
                     result = date2001.AddMilliseconds(seconds).ToLocalTime();
@@ -262,14 +261,14 @@ namespace System
                 Loger.WriteLine(String.Format("DateTime From 2011 Convert Exception :{0} input:{1}", ex.Message, seconds), LogLevel.Error);
                 // On overflow, the input is retried as milliseconds. An out-of-range value here
                 // can still throw out of this method.
-                result = (date2001.AddMilliseconds(seconds).ToLocalTime());
+                result = date2001.AddMilliseconds(seconds).ToLocalTime();
             }
             return result;
         }
 
         public static DateTime DateTimeFrom2001S(double seconds)
         {
-            if (seconds == 0 || seconds == (double)Int64.MinValue)
+            if (seconds == 0 || seconds == Int64.MinValue)
             {
                 return DateTime.MinValue;
             }

@@ -11,7 +11,6 @@ namespace ZALRELIN.Common
 		private string logPath = string.Empty;
 		private object fileLock = new object();
 
-
 		public FileLoger(LogLevel logLevel, string logPath)
 		{
 			// A null or empty path turns file logging off: the level becomes None and logPath
@@ -69,29 +68,10 @@ namespace ZALRELIN.Common
 				try
 				{
 					fs = new FileStream(this.logPath, FileMode.Append, FileAccess.Write, FileShare.Read);
-					if (fs == null) 
-						return;
-
 					StreamWriter sw = new StreamWriter(fs);
-					if (sw == null) 
-						return;
-
-					sw.WriteLine(string.Format("{0} {1,-5} : {2}", DateTime.Now.ToString(), level.ToString(), line));
-
-					if (sw != null)
-					{
-						sw.Flush();
-						sw.Dispose();
-						sw.Close();
-						sw = null;
-					}
-
-					if (fs != null)
-					{
-						fs.Dispose();
-						fs.Close();
-						fs = null;
-					}
+					sw.WriteLine(string.Format("{0} {1,-5} : {2}", DateTime.Now, level, line));
+					// Disposing the writer flushes it and closes the file.
+					sw.Dispose();
 				}
 				catch (Exception e)
 				{
@@ -111,7 +91,6 @@ namespace ZALRELIN.Common
 			}
 		}
 
-
 		/// <summary>
 		/// Turns the given path into a new file in the same directory, e.g. logs/app.txt becomes
 		/// logs/app_&lt;yyyy-MM-dd hh-mm-ss fff&gt;.log, whatever the given extension.
@@ -126,12 +105,11 @@ namespace ZALRELIN.Common
 			try
 			{
 				// LogFile 처리를 위한 폴더 생성
-				string sDirectory = Path.GetDirectoryName(path);
 				// If the directory cannot be created, the error goes only to Trace and the
 				// computed path is still returned.
-				if (!Directory.Exists(sDirectory))
+				if (!Directory.Exists(dirname))
 				{
-					Directory.CreateDirectory(sDirectory);
+					Directory.CreateDirectory(dirname);
 				}
 
 				// Dir의 File모드 체크.

@@ -31,7 +31,7 @@ namespace ZALRELIN.Common
 	public class IPv6MulticastOption
 	{
 		private IPAddress m_Group;
-		private long m_Interface;
+		private long m_InterfaceIndex;
 
 		public IPv6MulticastOption(IPAddress group)
 		{
@@ -80,7 +80,7 @@ namespace ZALRELIN.Common
 		{
 			get
 			{
-				return m_Interface;
+				return m_InterfaceIndex;
 			}
 
 			set
@@ -89,7 +89,7 @@ namespace ZALRELIN.Common
 				{
 					throw new ArgumentOutOfRangeException("value");
 				}
-				m_Interface = value;
+				m_InterfaceIndex = value;
 			}
 		}
 	}

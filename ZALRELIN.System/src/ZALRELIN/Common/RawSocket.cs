@@ -86,8 +86,7 @@ namespace ZALRELIN.Common {
 			[In] SocketOptionLevel optionLevel,
 			[In] SocketOptionName optionName,
 			[In] ref int optionValue,
-			[In]
-	 int optionLength);
+			[In] int optionLength);
 
 		/// <summary>
 		/// Native IntPtr-based CloseSocket
@@ -178,7 +177,7 @@ namespace ZALRELIN.Common {
 
 			int socketSendSize = count;
 
-			 if(count > SOCKET_SEND_RECV_MAX_SIZE) {
+			if(count > SOCKET_SEND_RECV_MAX_SIZE) {
 				return -1;
 			} else if(count > SOCKET_SEND_RECV_SIZE) {
 				socketSendSize = SOCKET_SEND_RECV_SIZE;
@@ -190,7 +189,7 @@ namespace ZALRELIN.Common {
 
 				byte* curBuffer = (byte*)buffer;
 
-				 while((bytesSent = Send((IntPtr) (curBuffer + totalBytesSent), Math.Min(socketSendSize, count - totalBytesSent))) > 0) {
+				while((bytesSent = Send((IntPtr) (curBuffer + totalBytesSent), Math.Min(socketSendSize, count - totalBytesSent))) > 0) {
 					totalBytesSent += bytesSent;
 
 					if(totalBytesSent >= count) {
@@ -198,7 +197,7 @@ namespace ZALRELIN.Common {
 					}
 				}
 
-				 return totalBytesSent;	
+				return totalBytesSent;	
 			}
 		}
 
@@ -221,7 +220,7 @@ namespace ZALRELIN.Common {
 
 			int socketReceiveSize = count;
 
-			 if(count > SOCKET_SEND_RECV_SIZE) {
+			if(count > SOCKET_SEND_RECV_SIZE) {
 				socketReceiveSize = SOCKET_SEND_RECV_SIZE;
 			}
 
@@ -231,7 +230,7 @@ namespace ZALRELIN.Common {
 
 				byte* curBuffer = (byte*)buffer;
 
-				 while((bytesReceived = Receive((IntPtr) (curBuffer + totalBytesReceived), Math.Min(socketReceiveSize, count - totalBytesReceived))) > 0) {
+				while((bytesReceived = Receive((IntPtr) (curBuffer + totalBytesReceived), Math.Min(socketReceiveSize, count - totalBytesReceived))) > 0) {
 					totalBytesReceived += bytesReceived;
 
 					if(totalBytesReceived >= count) {
@@ -239,7 +238,7 @@ namespace ZALRELIN.Common {
 					}
 				}
 
-				 return totalBytesReceived;	
+				return totalBytesReceived;	
 			}
 		}
 
@@ -251,12 +250,8 @@ namespace ZALRELIN.Common {
 		public unsafe bool Send(UInt32 value) {
 			value = BitUtils.HostToNetworkOrder(value);
 
-			bool retValue = false;
 			int count = Marshal.SizeOf(value);
-			unsafe {
-				retValue = (FixSizeSend((IntPtr)(&value), count) == count);
-			}
-			return retValue;
+			return FixSizeSend((IntPtr)(&value), count) == count;
 		}
 
 		public unsafe bool Receive(out UInt32 value) {
@@ -346,7 +341,7 @@ namespace ZALRELIN.Common {
 
 		public int Send(IntPtr buffer, int count) {
 			SocketError errorCode;
-			int returnValue = Send(buffer, count, System.Net.Sockets.SocketFlags.None, out errorCode);
+			int returnValue = Send(buffer, count, SocketFlags.None, out errorCode);
 			if(errorCode != SocketError.Success) {
 				throw new SocketException((int)errorCode);
 			}
@@ -434,7 +429,6 @@ namespace ZALRELIN.Common {
 		/// </summary>
 		private LingerOption getLingerOpt() {
 			Linger lingerOption;
-			lingerOption = new Linger();
 			int lingerOptionSize = 4;
 
 			if(getsockopt(
@@ -443,8 +437,7 @@ namespace ZALRELIN.Common {
 				SocketOptionName.Linger,
 				out lingerOption,
 				ref lingerOptionSize) == SocketError.SocketError) {
-				SocketException socketException = new SocketException();
-				throw socketException;
+				throw new SocketException();
 			}
 
 			// The parameterless SocketException picks up the last Win32 error from the failed
@@ -457,7 +450,6 @@ namespace ZALRELIN.Common {
 		/// </summary>
 		private MulticastOption getMulticastOpt(SocketOptionName optionName) {
 			IPMulticastRequest ipmr;
-			ipmr = new IPMulticastRequest();
 			int size = IPMulticastRequest.Size;
 			if(getsockopt(
 				socket,
@@ -465,12 +457,10 @@ namespace ZALRELIN.Common {
 				optionName,
 				out ipmr,
 				ref size) == SocketError.SocketError) {
-				SocketException socketException = new SocketException();
-				throw socketException;
+				throw new SocketException();
 			}
 
-			IPAddress multicastAddress = new IPAddress(ipmr.MulticastAddress);
-			return new MulticastOption(multicastAddress,  new IPAddress(ipmr.InterfaceAddress));
+			return new MulticastOption(new IPAddress(ipmr.MulticastAddress), new IPAddress(ipmr.InterfaceAddress));
 		}
 
 		/// <summary>
@@ -478,7 +468,6 @@ namespace ZALRELIN.Common {
 		/// </summary>
 		private IPv6MulticastOption getIPv6MulticastOpt(SocketOptionName optionName) {
 			IPv6MulticastRequest ipmr;
-			ipmr = new IPv6MulticastRequest();
 			int size = IPv6MulticastRequest.Size;
 			if(getsockopt(
 				socket,
@@ -486,19 +475,16 @@ namespace ZALRELIN.Common {
 				optionName,
 				out ipmr,
 				ref size) == SocketError.SocketError) {
-				SocketException socketException = new SocketException();
-				throw socketException;
+				throw new SocketException();
 			}
 
-			IPv6MulticastOption multicastOp = new IPv6MulticastOption(new IPAddress(ipmr.MulticastAddress), ipmr.InterfaceIndex);
-			return multicastOp;
+			return new IPv6MulticastOption(new IPAddress(ipmr.MulticastAddress), ipmr.InterfaceIndex);
 		}
 
 		/// <summary>
 		/// Retrieve the socket option set for this socket.
 		/// </summary>
 		public object GetSocketOption(SocketOptionLevel optionLevel, SocketOptionName optionName) {
-			
 			if(socket == IntPtr.Zero) {
 				throw new ObjectDisposedException(this.GetType().FullName);
 			}
@@ -529,11 +515,10 @@ namespace ZALRELIN.Common {
 				ref optionLength) != SocketError.SocketError) {
 				return optionValue;
 			}
-			SocketException se = new SocketException();
-			throw se;
+			throw new SocketException();
 		}
 
-			public void SetSocketOption(
+		public void SetSocketOption(
 			SocketOptionLevel optionLevel,
 			SocketOptionName optionName,
 			int optionValue,
@@ -560,28 +545,27 @@ namespace ZALRELIN.Common {
 					throw;
 			}
 			if((!silent) && (errorCode == SocketError.SocketError)) {
-				SocketException socketException = new SocketException();
-				throw socketException;
+				throw new SocketException();
 			}
 		}
 
-			public void SetSocketOption(
-				SocketOptionLevel optionLevel,
-				SocketOptionName optionName,
-				int optionValue) {
+		public void SetSocketOption(
+			SocketOptionLevel optionLevel,
+			SocketOptionName optionName,
+			int optionValue) {
 
-				if(CleanedUp) {
-					throw new ObjectDisposedException(this.GetType().FullName);
-				}
-
-				SetSocketOption(
-					optionLevel,
-					optionName,
-					optionValue,
-					false);
+			if(CleanedUp) {
+				throw new ObjectDisposedException(this.GetType().FullName);
 			}
 
-			#endregion
+			SetSocketOption(
+				optionLevel,
+				optionName,
+				optionValue,
+				false);
+		}
+
+		#endregion
 
 		private bool CleanedUp {
 			get {
@@ -606,12 +590,12 @@ namespace ZALRELIN.Common {
 
 		public bool NoDelay {
 			get {
-				return (int) GetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.Debug) != 0;
+				return (int) GetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.NoDelay) != 0;
 			}
 			set {
 				SetSocketOption(
 					SocketOptionLevel.Tcp,
-					SocketOptionName.Debug,
+					SocketOptionName.NoDelay,
 					value ? 1 : 0);
 			}
 		}
