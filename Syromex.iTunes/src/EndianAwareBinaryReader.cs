@@ -69,11 +69,11 @@ namespace Syromex.iTunes
         {
             if (endian == Endian.Little)
             {
-                return (int)(buffer[startIndex + 0] | buffer[startIndex + 1] << 8 | buffer[startIndex + 2] << 16 | buffer[startIndex + 3] << 24);
+                return (buffer[startIndex + 0] | buffer[startIndex + 1] << 8 | buffer[startIndex + 2] << 16 | buffer[startIndex + 3] << 24);
             }
             else
             {
-                return (int)(buffer[startIndex + 3] | buffer[startIndex + 2] << 8 | buffer[startIndex + 1] << 16 | buffer[startIndex + 0] << 24);
+                return (buffer[startIndex + 3] | buffer[startIndex + 2] << 8 | buffer[startIndex + 1] << 16 | buffer[startIndex + 0] << 24);
             }
         }
 

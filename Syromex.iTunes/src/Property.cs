@@ -19,14 +19,11 @@ namespace Syromex.iTunes {
         public void SetStringValue(string value) {
             // Keeps the record's current encoding. This throws if there is no content yet.
             SetStringValue(ReadEncoding(), value);
-
         }
-
 
         private PropertyEncoding ReadEncoding() {
             return (PropertyEncoding)EndianAwareBinaryReader.ReadInt32(Content.Data, 0, endian);
         }
-
 
         public string GetStringValue() {
             UnknownNode valueNode = Content;
@@ -48,8 +45,7 @@ namespace Syromex.iTunes {
                     return;
                 }
             }
-            UnknownNode node2 = new UnknownNode(value);
-            data.Children.Add(node2);
+            data.Children.Add(new UnknownNode(value));
         }
 
         public byte[] GetBytesValue() {
@@ -96,10 +92,8 @@ namespace Syromex.iTunes {
             // the flag written is Unicode, so the record never reads back as Windows1252.
             if (encodingFlag == PropertyEncoding.Windows1252) {
                 encodingFlag = PropertyEncoding.Unicode;
-                strBytes = GetEncoding(encodingFlag).GetBytes(value);
-            } else {
-                strBytes = GetEncoding(encodingFlag).GetBytes(value);
             }
+            strBytes = GetEncoding(encodingFlag).GetBytes(value);
             // Header is 16 bytes: encoding flag at 0, byte length at 4, and bytes 8 to 15 left
             // zero. The text starts at 16.
             int dataOffset = 16;
@@ -114,9 +108,7 @@ namespace Syromex.iTunes {
                     return;
                 }
             }
-            UnknownNode node2 = new UnknownNode(bytes);
-            data.Children.Add(node2);
-
+            data.Children.Add(new UnknownNode(bytes));
         }
 
         /// <summary>

@@ -36,8 +36,7 @@ namespace Syromex.iTunes
 
         public static uint MakeFourCC(char ch0, char ch1, char ch2, char ch3)
         {
-            uint fourcc = Convert.ToUInt32(ch0) | Convert.ToUInt32(ch1) << 8 | Convert.ToUInt32(ch2) << 16 | Convert.ToUInt32(ch3) << 24;
-            return fourcc;
+            return Convert.ToUInt32(ch0) | Convert.ToUInt32(ch1) << 8 | Convert.ToUInt32(ch2) << 16 | Convert.ToUInt32(ch3) << 24;
         }
 
         public static uint MakeFourCC(string fourCCStr)
@@ -310,7 +309,7 @@ namespace Syromex.iTunes
                 output[index++] = GetHexValue(chD / 0x10);
                 output[index++] = GetHexValue(chD % 0x10);
             }
-            return new string(output, 0, output.Length);
+            return new string(output);
         }
 
         private static char GetHexValue(int i)
@@ -336,8 +335,7 @@ namespace Syromex.iTunes
 
         public static string ByteToHexStr(byte value)
         {
-            string hex = value.ToString("X2");
-            return hex;
+            return value.ToString("X2");
         }
 
         /// <summary>
@@ -366,16 +364,8 @@ namespace Syromex.iTunes
                 return DateTime.MinValue;
             }
 
-            DateTime time1 = new DateTime(1904, 1, 1, 0, 0, 0, 0, CultureInfo.InvariantCulture.Calendar, dateKind);
-            try
-            {
-                return time1.AddSeconds(seconds);
-            }
-            catch (Exception)
-            {
-                return time1.AddSeconds(seconds);
-            }
-
+            DateTime epoch = new DateTime(1904, 1, 1, 0, 0, 0, 0, CultureInfo.InvariantCulture.Calendar, dateKind);
+            return epoch.AddSeconds(seconds);
         }
 
         /// <summary>
@@ -388,19 +378,8 @@ namespace Syromex.iTunes
                 return 0;
             }
 
-            DateTime time1 = new DateTime(1904, 1, 1, 0, 0, 0, CultureInfo.InvariantCulture.Calendar);
-            long result = 0;
-
-            try
-            {
-                TimeSpan span = time.Subtract(time1);
-                result = (long)span.TotalSeconds;
-            }
-            catch (Exception)
-            {
-                result = (long)time.Subtract(time1).TotalSeconds;
-            }
-            return result;
+            DateTime epoch = new DateTime(1904, 1, 1, 0, 0, 0, CultureInfo.InvariantCulture.Calendar);
+            return (long)time.Subtract(epoch).TotalSeconds;
         }
 
         /// <summary>
@@ -413,16 +392,8 @@ namespace Syromex.iTunes
                 return DateTime.MinValue;
             }
 
-            DateTime time1 = new DateTime(1970, 1, 1, 0, 0, 0, CultureInfo.InvariantCulture.Calendar);
-            try
-            {
-                return time1.AddSeconds(seconds);
-            }
-            catch
-            {
-                throw;
-            }
-
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, CultureInfo.InvariantCulture.Calendar);
+            return epoch.AddSeconds(seconds);
         }
 
         /// <summary>
@@ -435,19 +406,8 @@ namespace Syromex.iTunes
                 return 0;
             }
 
-            DateTime time1 = new DateTime(1970, 1, 1, 0, 0, 0, CultureInfo.InvariantCulture.Calendar);
-            long result = 0;
-
-            try
-            {
-                result = (long)time.Subtract(time1).TotalSeconds;
-            }
-            catch
-            {
-                throw;
-            }
-
-            return result;
+            DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, CultureInfo.InvariantCulture.Calendar);
+            return (long)time.Subtract(epoch).TotalSeconds;
         }
 
         /// <summary>
@@ -455,24 +415,17 @@ namespace Syromex.iTunes
         /// </summary>
         public static DateTime DateTimeFrom2001(long seconds)
         {
-            try
+            if (seconds == 0)
             {
-                if (seconds == 0)
-                {
-                    return DateTime.MinValue;
-                }
+                return DateTime.MinValue;
+            }
 
-                DateTime time1 = new DateTime(2001, 1, 1, 8, 0, 0, CultureInfo.InvariantCulture.Calendar);
-                if (seconds > 1000000000)
-                {
-                    seconds = seconds - 1000000000;
-                }
-                return time1.AddSeconds(seconds);
-            }
-            catch
+            DateTime epoch = new DateTime(2001, 1, 1, 8, 0, 0, CultureInfo.InvariantCulture.Calendar);
+            if (seconds > 1000000000)
             {
-                throw;
+                seconds = seconds - 1000000000;
             }
+            return epoch.AddSeconds(seconds);
         }
 
         /// <summary>
@@ -480,20 +433,13 @@ namespace Syromex.iTunes
         /// </summary>
         public static long DateTimeTo2001(DateTime time)
         {
-            try
+            if (time == DateTime.MinValue)
             {
-                if (time == DateTime.MinValue)
-                {
-                    return 0;
-                }
-
-                DateTime time1 = new DateTime(2001, 1, 1, 8, 0, 0, CultureInfo.InvariantCulture.Calendar);
-                return (long)time.Subtract(time1).TotalSeconds;
+                return 0;
             }
-            catch
-            {
-                throw;
-            };
+
+            DateTime epoch = new DateTime(2001, 1, 1, 8, 0, 0, CultureInfo.InvariantCulture.Calendar);
+            return (long)time.Subtract(epoch).TotalSeconds;
         }
         #endregion
     }
