@@ -64,14 +64,13 @@ namespace Syromex.WSDATA
                 return;
             }
 
-            ////// Append node.
+            // Append node.
             XmlElement nodeTime = doc.CreateElement(nodeName);
             // Seconds since 1970 are taken on dTime's own clock without converting to UTC, and the
             // offset is stored separately. One day and 30 seconds after the epoch gives 86430.
             TimeSpan ts = dTime - new DateTime(1970, 1, 1, 0, 0, 0);
-            String time = System.Convert.ToString(Math.Floor(ts.TotalSeconds));
             XmlElement nodeUnixTime = doc.CreateElement("time");
-            nodeUnixTime.InnerText = time;
+            nodeUnixTime.InnerText = Convert.ToString(Math.Floor(ts.TotalSeconds));
             nodeTime.AppendChild(nodeUnixTime);
 
             XmlElement nodeZoneTime = doc.CreateElement("zone");
@@ -106,8 +105,8 @@ namespace Syromex.WSDATA
         /// </summary>
         public WSDataUnit(string messageNode)
         {
-            /// Create the xml declaration section.
-            /// <?xml version="1.0" encoding="UTF-8" ?>
+            // Create the xml declaration section.
+            // <?xml version="1.0" encoding="UTF-8" ?>
             XmlDeclaration xmldecl = doc.CreateXmlDeclaration("1.0", "UTF-8", null);
             doc.AppendChild(xmldecl);
 
@@ -170,12 +169,11 @@ namespace Syromex.WSDATA
                 return;
             }
 
-            ////// Append node.
+            // Append node.
             XmlElement nodeTime = doc.CreateElement(nodeName);
             TimeSpan ts = dTime - new DateTime(1970, 1, 1, 0, 0, 0);
-            String time = System.Convert.ToString(Math.Floor(ts.TotalSeconds));
             XmlElement nodeUnixTime = doc.CreateElement("time");
-            nodeUnixTime.InnerText = time;
+            nodeUnixTime.InnerText = Convert.ToString(Math.Floor(ts.TotalSeconds));
             nodeTime.AppendChild(nodeUnixTime);
 
             XmlElement nodeZoneTime = doc.CreateElement("zone");

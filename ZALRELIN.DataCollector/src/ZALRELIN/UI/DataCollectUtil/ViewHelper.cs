@@ -11,7 +11,6 @@ using System.Reflection;
 using Syromex.CBS;
 using ZALRELIN.Common;
 using Syromex.AppFramework.Foundation;
-using ZALRELIN.UI.DataCollectUtil;
 
 namespace ZALRELIN.UI.DataCollectUtil
 {
@@ -262,11 +261,7 @@ namespace ZALRELIN.UI.DataCollectUtil
                             {
                                 if (subV.GetType() == typeof(bool))
                                 {
-                                    var v = subV;
-                                    if (v != null)
-                                    {
-                                        collect.Append(item.Name, v.ToString().ToLower() == "true" ? "1" : "0");
-                                    }
+                                    collect.Append(item.Name, subV.ToString().ToLower() == "true" ? "1" : "0");
                                 }
                                 else
                                     collect.Append(item.Name, subV.ToString());
@@ -289,10 +284,10 @@ namespace ZALRELIN.UI.DataCollectUtil
                                 break;
                             case "String":
                             case "Int32":
-                                dataUnit.Append(item.Name, item.GetValue(collectDataBase, null).ToString());
+                                dataUnit.Append(item.Name, v.ToString());
                                 break;
                             case "Boolean":
-                                dataUnit.Append(item.Name, item.GetValue(collectDataBase, null).ToString().ToLower() == "true" ? "1" : "0");
+                                dataUnit.Append(item.Name, v.ToString().ToLower() == "true" ? "1" : "0");
                                 break;
                         }
                     }
@@ -413,14 +408,12 @@ namespace ZALRELIN.UI.DataCollectUtil
 
         public static DataCollector Generator(string dataName)
         {
-            var item = new DataCollector(dataName);
-            return item;
+            return new DataCollector(dataName);
         }
 
         public static DataCollector Generator(Enum dataName)
         {
-            var item = new DataCollector(dataName);
-            return item;
+            return new DataCollector(dataName);
         }
 
         public DataCollector(string dataName)
@@ -474,7 +467,7 @@ namespace ZALRELIN.UI.DataCollectUtil
                 {
                     this.unit.Append(key, value.ToString());
                 }
-                else if (typeof(bool) == typeof(T) || typeof(Boolean) == typeof(T))
+                else if (typeof(bool) == typeof(T))
                 {
                     unit.Append(key, value.ToString().ToLower() == "true" ? "1" : "0");
                 }
@@ -598,11 +591,7 @@ namespace ZALRELIN.UI.DataCollectUtil
                                 {
                                     if (subV.GetType() == typeof(bool))
                                     {
-                                        var v = subV;
-                                        if (v != null)
-                                        {
-                                            collect.Append(item.Name, v.ToString().ToLower() == "true" ? "1" : "0");
-                                        }
+                                        collect.Append(item.Name, subV.ToString().ToLower() == "true" ? "1" : "0");
                                     }
                                     else
                                         collect.Append(item.Name, subV.ToString());
