@@ -99,7 +99,7 @@ namespace ZALRELIN.Tests
 		{
 			string dir = TempDir();
 			FileLoger loger = new FileLoger(LogLevel.Error, Path.Combine(dir, "app.txt"));
-			loger.WriteLine(LogLevel.DEBUG, "hidden");
+			loger.WriteLine(LogLevel.Debug, "hidden");
 			loger.WriteLine(LogLevel.Error, "shown {0}", 1);
 			Assert.StartsWith(Path.Combine(dir, "app_"), loger.LogPath);
 			string text = File.ReadAllText(loger.LogPath);

@@ -51,7 +51,7 @@ namespace ZALRELIN.Common
             // still writes to Trace.
             if (!String.IsNullOrEmpty(logPath))
             {
-                loger = new FileLoger(LogLevel.ALL, logPath);
+                loger = new FileLoger(LogLevel.All, logPath);
                 this.logPath = logPath;
             }
 
@@ -104,7 +104,7 @@ namespace ZALRELIN.Common
             si.endtime = DateTime.Now;
 
             //Log
-            Log(LogLevel.DEBUG, String.Format("Step = {0} Status = {1} Info = {2}", step, status, info));
+            Log(LogLevel.Debug, String.Format("Step = {0} Status = {1} Info = {2}", step, status, info));
         }
 
         /// <summary>
@@ -122,7 +122,7 @@ namespace ZALRELIN.Common
             // Only the times are reset. Status and info from an earlier run are kept.
             si.starttime = si.endtime = DateTime.Now;
 
-            Log(LogLevel.DEBUG, String.Format("BeginStep = {0} Status = {1} Info={2}", step, si.status, si.info));
+            Log(LogLevel.Debug, String.Format("BeginStep = {0} Status = {1} Info={2}", step, si.status, si.info));
         }
 
         public void SetStepEnd(string step)
@@ -130,7 +130,7 @@ namespace ZALRELIN.Common
             StepInfo si = GetStepInfo(step);
             si.endtime = DateTime.Now;
 
-            Log(LogLevel.DEBUG, String.Format("EndStep = {0} Status = {1} Info={2}", step, si.status, si.info));
+            Log(LogLevel.Debug, String.Format("EndStep = {0} Status = {1} Info={2}", step, si.status, si.info));
         }
 
         /// <summary>
@@ -255,7 +255,7 @@ namespace ZALRELIN.Common
             {
                 return;
             }
-            Log(LogLevel.DEBUG, String.Format("{0} = {1}", key, value));
+            Log(LogLevel.Debug, String.Format("{0} = {1}", key, value));
 
             if (dicDatas != null)
             {
@@ -289,7 +289,7 @@ namespace ZALRELIN.Common
         {
             if (loger != null)
             {
-                loger.WriteLine(LogLevel.DEBUG, line);
+                loger.WriteLine(LogLevel.Debug, line);
             }
         }
 
@@ -297,7 +297,7 @@ namespace ZALRELIN.Common
         {
             if (loger != null)
             {
-                loger.WriteLine(LogLevel.ERROR, line);
+                loger.WriteLine(LogLevel.Error, line);
             }
         }
 

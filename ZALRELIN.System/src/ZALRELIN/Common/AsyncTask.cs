@@ -118,7 +118,7 @@ namespace ZALRELIN.Common
 
 		protected virtual void OnStepChanging(string step, int percent)
 		{
-			Loger.WriteLine(string.Format("{0} step {1} {2}%", GetType().Name, step, percent), LogLevel.DEBUG);
+			Loger.WriteLine(string.Format("{0} step {1} {2}%", GetType().Name, step, percent), LogLevel.Debug);
 		}
 
 		/// <summary>

@@ -10,10 +10,8 @@ namespace ZALRELIN.Common
 	public enum LogLevel
 	{
 		None = 0,
-		DEBUG = 1,
-		ERROR = 2,
-		Error = ERROR,
-		ALL = DEBUG | ERROR,
-		All = ALL
+		Debug = 1,
+		Error = 2,
+		All = Debug | Error
 	}
 }
