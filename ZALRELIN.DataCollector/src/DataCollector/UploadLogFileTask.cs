@@ -40,8 +40,8 @@ namespace DataCollector
 
                 // Date, tick count and ".zip" are joined with spaces, so the name ends in " .zip"
                 // with a space before the extension.
-                string zipedFileName = string.Format("{0} {1} {2}", DateTime.Now.ToString("yyyy-MM-dd HH_mm_ss"), Environment.TickCount, ".zip");
-                string zipedFilePath = Path.Combine(appdataFolder, zipedFileName);
+                string zippedFileName = string.Format("{0} {1} {2}", DateTime.Now.ToString("yyyy-MM-dd HH_mm_ss"), Environment.TickCount, ".zip");
+                string zippedFilePath = Path.Combine(appdataFolder, zippedFileName);
 
                 string[] logPaths = Directory.GetFiles(appdataFolder, "*.log", SearchOption.AllDirectories);
                 // No log files means nothing to upload.
@@ -50,18 +50,18 @@ namespace DataCollector
                     return false;
                 }
 
-                ZipHelper.ZipFileList(logPaths, zipedFilePath);
-                if (!File.Exists(zipedFilePath))
+                ZipHelper.ZipFileList(logPaths, zippedFilePath);
+                if (!File.Exists(zippedFilePath))
                 {
                     return false;
                 }
-                FileInfo zippedFileInfo = new FileInfo(zipedFilePath);
+                FileInfo zippedFileInfo = new FileInfo(zippedFilePath);
                 if (zippedFileInfo.Length <= 0)
                 {
                     return false;
                 }
 
-                DataCollectorHelper.SubmitLogFile(zipedFilePath);
+                DataCollectorHelper.SubmitLogFile(zippedFilePath);
                 return true;
             }
             catch

@@ -310,11 +310,11 @@ namespace ZALRELIN.UI.DataCollectUtil
                 waitDataQueue.Insert(0,waitData);
         }
 
-        public static void WAFCollectData(string action, List<CollectDataBase> collecionts)
+        public static void WAFCollectData(string action, List<CollectDataBase> collections)
         {
             CollectWaitData tmp = new CollectWaitData();
             tmp.CollectNode = action;
-            tmp.CollectDatas = collecionts;
+            tmp.CollectDatas = collections;
 
             WAFCollectData(tmp);
         }

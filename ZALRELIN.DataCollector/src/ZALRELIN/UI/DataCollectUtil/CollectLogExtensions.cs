@@ -3,16 +3,16 @@ namespace ZALRELIN.UI.DataCollectUtil
     using System;
     using System.Collections.Generic;
 
-    public static class CollectLogExtenstions
+    public static class CollectLogExtensions
     {
-        #region Extenstions
+        #region Extensions
 
         /// <summary>
         /// One logger per LogLabel value, built once. Building them leaves the shared level at
         /// Info|Error. A value not defined in LogLabel throws KeyNotFoundException.
         /// </summary>
         static Dictionary<LogLabel, CollectLogger> loggers;
-        static CollectLogExtenstions()
+        static CollectLogExtensions()
         {
             loggers = new Dictionary<LogLabel, CollectLogger>();
 
