@@ -180,14 +180,14 @@ namespace ZALRELIN.Conversion
 			// they must not be kept by the native side after DecodeImageData2 returns.
 			ReadStreamProc readproc = new ReadStreamProc(reader.ReadStream);
 			SeekStreamProc seekproc = new SeekStreamProc(reader.SeekStream);
-			return HEIF.DecodeImageData2(IntPtr.Zero, format, readproc, seekproc, out imageData);
+			return DecodeImageData2(IntPtr.Zero, format, readproc, seekproc, out imageData);
 		}
 
 		public static Bitmap ImageFromFile(string fileName)
 		{
 			Bitmap bitmap = null;
 			ImageData theData;
-			if (DecodeImageData(fileName, HEIF.HEIFPixelFormat.ARGB32, out theData))
+			if (DecodeImageData(fileName, HEIFPixelFormat.ARGB32, out theData))
 			{
 				try
 				{
@@ -198,7 +198,7 @@ namespace ZALRELIN.Conversion
 					// A single block copy of Stride * Height bytes assumes the locked bitmap has
 					// the same stride as the decoded data; for example, 4000 x 3000 ARGB32 with
 					// stride 16000 copies 48,000,000 bytes.
-					HEIF.MoveMemory(bitmapData.Scan0, theData.bits, theData.Stride * theData.Height);
+					MoveMemory(bitmapData.Scan0, theData.bits, theData.Stride * theData.Height);
 					bitmap.UnlockBits(bitmapData);
 					// Rotation is applied after UnlockBits, because RotateFlip cannot work on a
 					// locked bitmap.
@@ -206,7 +206,7 @@ namespace ZALRELIN.Conversion
 				}
 				finally
 				{
-					HEIF.FreeImageData(theData);
+					FreeImageData(theData);
 				}
 			}
 			// Returns null when decoding fails; exceptions from this path are not caught.
@@ -267,11 +267,11 @@ namespace ZALRELIN.Conversion
 			{
 				// Unlike ImageFromFile, failures here are logged and null is returned, and the
 				// native data is freed only when decoding produced it.
-				if (DecodeImageData(stream, HEIF.HEIFPixelFormat.ARGB32, out theData))
+				if (DecodeImageData(stream, HEIFPixelFormat.ARGB32, out theData))
 				{
 					bitmap = new Bitmap(theData.Width, theData.Height, theData.ToPixelFormat());
 					BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, theData.Width, theData.Height), ImageLockMode.WriteOnly, bitmap.PixelFormat);
-					HEIF.MoveMemory(bitmapData.Scan0, theData.bits, theData.Stride * theData.Height);
+					MoveMemory(bitmapData.Scan0, theData.bits, theData.Stride * theData.Height);
 					bitmap.UnlockBits(bitmapData);
 					RotationImage(bitmap, theData.rotation);
 				}
@@ -284,7 +284,7 @@ namespace ZALRELIN.Conversion
 			{
 				if (theData != null)
 				{
-					HEIF.FreeImageData(theData);
+					FreeImageData(theData);
 				}
 			}
 			return bitmap;
@@ -295,8 +295,8 @@ namespace ZALRELIN.Conversion
 			bool result = false;
 
 			// heic convert to bmp or jpeg
-			HEIF.ImageData theData;
-			if (DecodeImageData(fileName, HEIF.HEIFPixelFormat.ARGB32, out theData))
+			ImageData theData;
+			if (DecodeImageData(fileName, HEIFPixelFormat.ARGB32, out theData))
 			{
 				try
 				{
@@ -311,7 +311,7 @@ namespace ZALRELIN.Conversion
 				}
 				finally
 				{
-					HEIF.FreeImageData(theData);
+					FreeImageData(theData);
 				}
 
 				// Set only after Save succeeds; an exception from Save propagates to the caller.
@@ -349,7 +349,7 @@ namespace ZALRELIN.Conversion
 			ImageData theData = null;
 			try
 			{
-				if (DecodeImageData(stream, HEIF.HEIFPixelFormat.ARGB32, out theData))
+				if (DecodeImageData(stream, HEIFPixelFormat.ARGB32, out theData))
 				{
 					using (Bitmap image = new Bitmap(theData.Width, theData.Height,
 						theData.Stride, theData.ToPixelFormat(), theData.bits))
@@ -369,7 +369,7 @@ namespace ZALRELIN.Conversion
 			{
 				if (theData != null)
 				{
-					HEIF.FreeImageData(theData);
+					FreeImageData(theData);
 				}
 			}
 
